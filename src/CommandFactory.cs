@@ -1,7 +1,6 @@
 namespace Keysight.Gateways;
 
 using Android;
-using CommandLine;
 using global::System.IO.Abstractions;
 using iOS;
 using Kaponata.iOS;

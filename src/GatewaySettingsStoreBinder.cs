@@ -158,8 +158,7 @@ namespace Keysight.Gateways
                     new EggplantDefaultsReader(
                             eggplantEnvironment,
                             this.fileSystem,
-                            loggerFactory.CreateLogger<EggplantDefaultsReader>(),
-                            enableConnectivityEncryption: true),
+                            loggerFactory.CreateLogger<EggplantDefaultsReader>()),
                     loggerFactory.CreateLogger<StudioSettingsStore>(),
                     loggerFactory);
             }

@@ -71,7 +71,7 @@ namespace Keysight.Gateways
         public virtual Task StartReporting()
         {
             // The banner is rendered at a width of 80.
-            Keyscii.Render(this.Console, 80);
+            Eggscii.Render(this.Console, 80);
 
             this.Console.WriteLine();
 

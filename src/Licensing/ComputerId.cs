@@ -1,0 +1,26 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Keysight.Gateways.Licensing
+{
+    /// <summary>
+    /// Identifies the machine the program runs on.
+    /// </summary>
+    public abstract class ComputerId
+    {
+        /// <summary>
+        /// Returns the identifier of this machine.
+        /// </summary>
+        public string CalculateComputerId()
+        {
+            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(this.GetMachineId().Trim()));
+            return Convert.ToHexString(hash, 0, 16).ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Returns the identifier the operating system gives this machine.
+        /// </summary>
+        protected abstract string GetMachineId();
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.IO.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Keysight.Gateways.Licensing
+{
+    /// <summary>
+    /// Registers the <see cref="ComputerId"/> of this platform.
+    /// </summary>
+    public static class ComputerIdServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Registers the <see cref="ComputerId"/> of this platform.
+        /// </summary>
+        public static IServiceCollection AddComputerId(this IServiceCollection services)
+        {
+            ArgumentNullException.ThrowIfNull(services);
+
+            return services.AddSingleton<ComputerId>(sp =>
+                OperatingSystem.IsWindows() ? new WindowsComputerId()
+                : OperatingSystem.IsMacOS() ? new OsxComputerId()
+                : new LinuxComputerId(sp.GetService<IFileSystem>() ?? new FileSystem()));
+        }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in host programs; the "runscript" verb is a stand-in for the test tool's runscript.
+namespace StandIns;
+
+/// <summary>
+/// Entry point: the first argument names the stand-in host to run, the rest are its arguments.
+/// </summary>
+public static class Program
+{
+    /// <summary>
+    /// Dispatches to the stand-in named by <c>args[0]</c>.
+    /// </summary>
+    public static int Main(string[] args)
+    {
+        var verb = args.Length > 0 ? args[0] : string.Empty;
+        switch (verb)
+        {
+            case "runscript":
+                return new RunscriptStandIn().Run(args[1..]);
+            default:
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript");
+                return 2;
+        }
+    }
+}
