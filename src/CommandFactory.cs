@@ -358,6 +358,7 @@ public class CommandFactory
     public Command HostIdCommand()
     {
         var hostId = new Command("hostId", "Display the host identifier.");
+        hostId.AddOption(this.consoleWriteStyleOption);
         // This uses a new physical FileSystem rather than the injected IFileSystem, so the host
         // identifier is always read from the real disk, even when tests inject a fake.
         hostId.SetHandler(this.gatewayOperations.HostId, new ComputerIdBinder(new FileSystem()), new ConsoleWriterBinder(this.consoleWriteStyleOption, this.VerboseOption), Bind.FromServiceProvider<CancellationToken>());
@@ -992,6 +993,7 @@ public class CommandFactory
     private Command ListReadersCommand()
     {
         var listReaders = new Command("list-readers", "List reader names for smartcard.");
+        listReaders.AddOption(this.consoleWriteStyleOption);
         listReaders.SetHandler(this.gatewayOperations.ListReaders, new ConsoleWriterBinder(this.consoleWriteStyleOption, this.VerboseOption), Bind.FromServiceProvider<CancellationToken>());
         return listReaders;
     }
