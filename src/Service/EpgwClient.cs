@@ -135,7 +135,7 @@ public class EpgwClient : GatewayClient
 
         foreach (var variable in variables)
         {
-            startInfo.EnvironmentVariables.Add(variable.Key, variable.Value);
+            startInfo.EnvironmentVariables[variable.Key] = variable.Value;
         }
 
         return this.Run(connection, startInfo, default);
