@@ -18,7 +18,24 @@ namespace Keysight.SauceLabs.Browsers
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var browserOptions = options as SauceBrowserGatewayOptions ?? throw new ArgumentException($"The options are not {nameof(SauceBrowserGatewayOptions)}.", nameof(options));
+            var capabilities = browserOptions.Capabilities ?? new SauceBrowserCapabilities();
+            var sauceOptions = capabilities.Options ?? new SauceBrowserOptions();
+
+            var alwaysMatch = SauceVncConnection.Json(
+                ("browserName", capabilities.BrowserName),
+                ("browserVersion", capabilities.BrowserVersion),
+                ("platformName", capabilities.PlatformName),
+                ("sauce:options", SauceVncConnection.Json(
+                    ("name", browserOptions.ConnectionName),
+                    ("screenResolution", sauceOptions.ScreenResolution),
+                    ("tunnelName", sauceOptions.TunnelName),
+                    ("tunnelOwner", sauceOptions.TunnelOwner))));
+
+            services.AddSauceClient(browserOptions.ClientOptions);
+            services.AddSingleton<Keysight.Gateways.VncConnection>(sp => new SauceVncConnection(
+                sp, browserOptions.ConnectionDisplayName ?? browserOptions.ConnectionName ?? this.ShortName, alwaysMatch, sauceOptions.Url, null, touch: false));
         }
 
         /// <inheritdoc/>

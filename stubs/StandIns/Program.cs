@@ -16,6 +16,7 @@ public static class Program
         {
             case "runscript":
                 return new RunscriptStandIn().Run(args[1..]);
+            case "sauce": return new SauceStandIn().Run(args[1..]);
             default:
                 Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript");
                 return 2;

@@ -58,8 +58,16 @@ namespace Keysight.Vnc.Security
             var challenge = RandomNumberGenerator.GetBytes(16);
             await stream.WriteAsync(challenge, cancellationToken).ConfigureAwait(false);
             var response = await stream.ReadBytesAsync(16, cancellationToken).ConfigureAwait(false);
-            var ok = CryptographicOperations.FixedTimeEquals(Encrypt(this.options.Password ?? string.Empty, challenge), response);
-            return new RfbSecurityResult(ok, stream, ok ? null : "Authentication failed");
+            try
+            {
+                var ok = CryptographicOperations.FixedTimeEquals(Encrypt(this.options.Password ?? string.Empty, challenge), response);
+                return new RfbSecurityResult(ok, stream, ok ? null : "Authentication failed");
+            }
+            catch (CryptographicException)
+            {
+                // An empty password, or one like "xxxxpppp", makes a DES weak key that .NET refuses.
+                return new RfbSecurityResult(false, stream, "The server password cannot be used for VNC authentication");
+            }
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ namespace Keysight.Vnc.RemoteViewing
                 var type = await stream.ReadU8Async(cancellationToken).ConfigureAwait(false);
                 switch (type)
                 {
-                    case 0: // SetPixelFormat
+                    case 0: // SetPixelFormat; colour-map formats are not supported and are served as true colour.
                         this.pixelFormat = PixelFormat.Parse((await stream.ReadBytesAsync(19, cancellationToken).ConfigureAwait(false)).AsSpan(3));
                         break;
                     case 2: // SetEncodings
