@@ -14,7 +14,7 @@ public sealed class GatewayTests : IDisposable
 
     public GatewayTests()
     {
-        this.environment.Set("HOME", this.temp.Path("home"));
+        this.environment.Set("HOME", this.temp.Home);
     }
 
     public void Dispose()

@@ -21,7 +21,7 @@ public sealed class ServiceTests : IAsyncLifetime
 
     public ServiceTests()
     {
-        this.environment.Set("HOME", this.temp.Path("home"));
+        this.environment.Set("HOME", this.temp.Home);
     }
 
     public Task InitializeAsync() => Task.CompletedTask;

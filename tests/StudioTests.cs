@@ -20,7 +20,7 @@ public sealed class StudioTests : IDisposable
 
     public StudioTests()
     {
-        this.environment.Set("HOME", this.temp.Path("home"));
+        this.environment.Set("HOME", this.temp.Home);
     }
 
     public void Dispose()
@@ -65,7 +65,7 @@ public sealed class StudioTests : IDisposable
 
         Assert.True(added.Code == 0, added.Error);
         Assert.Equal($"desk\trdp\n{Tutorial}\ttutorial", list.Out.Trim().ReplaceLineEndings("\n"));
-        Assert.DoesNotContain("s3cret!", File.ReadAllText(Path.Combine(this.temp.Path("home"), "GNUstep", "Defaults", "Eggplant.plist")));
+        Assert.DoesNotContain("s3cret!", File.ReadAllText(Path.Combine(this.temp.Home, "GNUstep", "Defaults", "Eggplant.plist")));
         var options = (RdpOptions)store.GetConnection("desk", typeof(RdpOptions), true);
         Assert.Equal(("s3cret!", "D"), (options.Password, options.Domain));
     }

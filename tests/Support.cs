@@ -26,6 +26,9 @@ public sealed class TempFolder : IDisposable
 
     public string Settings => this.Path("settings");
 
+    /// <summary>Gets a HOME folder; it must exist, or .NET reports an empty home and the program writes GNUstep/ into the current directory.</summary>
+    public string Home => Directory.CreateDirectory(this.Path("home")).FullName;
+
     public string Path(string name) => System.IO.Path.Combine(this.Root, name);
 
     /// <summary>Writes a 4x4 red PNG and returns its path.</summary>

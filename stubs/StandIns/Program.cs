@@ -18,7 +18,7 @@ public static class Program
                 return new RunscriptStandIn().Run(args[1..]);
             case "sauce": return new SauceStandIn().Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce");
                 return 2;
         }
     }

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -17,6 +18,9 @@ namespace StandIns;
 /// </summary>
 public sealed class SauceStandIn
 {
+    /// <summary>Writes JSON without escaping '+' and other HTML-sensitive characters (base64 screenshots stay readable).</summary>
+    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     /// <summary>The sessions by id, kept after deletion as completed jobs.</summary>
     private readonly ConcurrentDictionary<string, Session> sessions = new();
 
@@ -116,7 +120,7 @@ public sealed class SauceStandIn
         }
 
         Log($"{request.HttpMethod} {path}{request.Url.Query} -> {status}");
-        var bytes = Encoding.UTF8.GetBytes(answer?.ToJsonString() ?? "null");
+        var bytes = Encoding.UTF8.GetBytes(answer?.ToJsonString(JsonOptions) ?? "null");
         context.Response.StatusCode = status;
         context.Response.ContentType = "application/json; charset=utf-8";
         context.Response.ContentLength64 = bytes.Length;
