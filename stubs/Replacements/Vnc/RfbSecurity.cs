@@ -97,14 +97,18 @@ namespace Keysight.Vnc.Security
     public class VeNCryptSecurityProvider : RfbSecurityProvider
     {
         private const uint X509None = 260;
+        private const uint X509Plain = 262;
         private readonly VeNCryptSecurityOptions options;
+        private readonly string? password;
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="VeNCryptSecurityProvider"/> class.
+        /// Initializes a new instance of the <see cref="VeNCryptSecurityProvider"/> class. With a
+        /// non-empty password in <paramref name="passwordOptions"/>, clients must send it (X509Plain).
         /// </summary>
-        public VeNCryptSecurityProvider(VeNCryptSecurityOptions options)
+        public VeNCryptSecurityProvider(VeNCryptSecurityOptions options, RsaAesSecurityOptions? passwordOptions = null)
         {
             this.options = options ?? throw new ArgumentNullException(nameof(options));
+            this.password = string.IsNullOrEmpty(passwordOptions?.Password) ? null : passwordOptions.Password;
         }
 
         /// <inheritdoc/>
@@ -122,10 +126,11 @@ namespace Keysight.Vnc.Security
                 return new RfbSecurityResult(false, stream, "Unsupported VeNCrypt version");
             }
 
+            var subtype = this.password is null ? X509None : X509Plain;
             var offer = new byte[6] { 0, 1, 0, 0, 0, 0 };
-            BinaryPrimitives.WriteUInt32BigEndian(offer.AsSpan(2), X509None);
+            BinaryPrimitives.WriteUInt32BigEndian(offer.AsSpan(2), subtype);
             await stream.WriteAsync(offer, cancellationToken).ConfigureAwait(false);
-            if (await stream.ReadU32Async(cancellationToken).ConfigureAwait(false) != X509None)
+            if (await stream.ReadU32Async(cancellationToken).ConfigureAwait(false) != subtype)
             {
                 await stream.WriteAsync(new byte[] { 0 }, cancellationToken).ConfigureAwait(false);
                 return new RfbSecurityResult(false, stream, "Unsupported VeNCrypt subtype");
@@ -134,7 +139,18 @@ namespace Keysight.Vnc.Security
             await stream.WriteAsync(new byte[] { 1 }, cancellationToken).ConfigureAwait(false);
             var tls = new SslStream(stream, leaveInnerStreamOpen: false);
             await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = this.options.Certificate }, cancellationToken).ConfigureAwait(false);
-            return new RfbSecurityResult(true, tls);
+
+            if (this.password is null)
+            {
+                return new RfbSecurityResult(true, tls);
+            }
+
+            // X509Plain: the user name and password follow over TLS; any user name is accepted.
+            var userLength = await tls.ReadU32Async(cancellationToken).ConfigureAwait(false);
+            var passwordLength = await tls.ReadU32Async(cancellationToken).ConfigureAwait(false);
+            await tls.ReadBytesAsync((int)Math.Min(userLength, 4096), cancellationToken).ConfigureAwait(false);
+            var sent = Encoding.UTF8.GetString(await tls.ReadBytesAsync((int)Math.Min(passwordLength, 4096), cancellationToken).ConfigureAwait(false));
+            return sent == this.password ? new RfbSecurityResult(true, tls) : new RfbSecurityResult(false, tls, "Authentication failed");
         }
     }
 
