@@ -14,6 +14,12 @@ namespace Keysight.Gateways.Tests;
 [Collection("Environment")]
 public sealed class ServiceTests : IAsyncLifetime
 {
+    /// <summary>
+    /// ASP.NET Core picks its data-protection key folder once per process (LOCALAPPDATA, else HOME) and may write
+    /// keys there after a test ends: one folder serves the whole run and is removed when the process exits.
+    /// </summary>
+    private static readonly string KeyFolder = CreateKeyFolder();
+
     private readonly TempFolder temp = new();
     private readonly EnvironmentScope environment = new();
     private readonly CancellationTokenSource stop = new(TimeSpan.FromSeconds(60));
@@ -21,7 +27,7 @@ public sealed class ServiceTests : IAsyncLifetime
 
     public ServiceTests()
     {
-        this.environment.Set("HOME", this.temp.Home);
+        this.environment.Set("HOME", this.temp.Home).Set("LOCALAPPDATA", KeyFolder);
     }
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -77,6 +83,13 @@ public sealed class ServiceTests : IAsyncLifetime
         var response = await http.PutAsJsonAsync($"connection/tutorial/{StudioTests.Tutorial}", new { connectionDisplayName = "x" });
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    private static string CreateKeyFolder()
+    {
+        var folder = new TempFolder();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => folder.Dispose();
+        return folder.Root;
     }
 
     /// <summary>Starts the service on a free port and waits (at most 15 s) until it answers.</summary>

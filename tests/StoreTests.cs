@@ -14,13 +14,15 @@ public class StoreTests
     private static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
 
     /// <summary>
-    /// A nested option given to "add" is saved and read back by the default store.
+    /// An option given to "add" (nested ones too; an iOS UDID in the 25-digit form passes validation) is saved
+    /// and read back by the default store.
     /// </summary>
     [Theory]
     [InlineData("ScrCpyOptions.MaxFps", "30", "add", "android", "--name", "c", "--serial", "s", "--maxFps", "30")]
     [InlineData("ClientOptions.DataCenter", "us-west-1", "add", "sauce-browser", "--name", "c", "--user", "u", "--apiKey", "k", "--dataCenter", "us-west-1")]
     [InlineData("JpegParameters.Subsampling", "Chrominance420", "add", "screenshot", "--name", "c", "--imagePath", "x.png", "--subsampling", "Chrominance420")]
-    public async Task NestedOptionsSurviveAddAndGetConnection(string path, string expected, params string[] args)
+    [InlineData("Udid", "00008030-001A35E22E78802E", "add", "ios", "--name", "c", "--udid", "00008030-001A35E22E78802E")]
+    public async Task AddedOptionsAreReadBack(string path, string expected, params string[] args)
     {
         using var temp = new TempFolder();
         Assert.Equal(0, (await Cli.Run([.. args, "--settings", temp.Settings])).Code);

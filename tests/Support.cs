@@ -22,12 +22,20 @@ public class EnvironmentCollection
 /// </summary>
 public sealed class TempFolder : IDisposable
 {
+    public TempFolder()
+    {
+        Directory.CreateDirectory(this.Home);
+    }
+
     public string Root { get; } = Directory.CreateTempSubdirectory("epgw-tests-").FullName;
 
     public string Settings => this.Path("settings");
 
-    /// <summary>Gets a HOME folder; it must exist, or .NET reports an empty home and the program writes GNUstep/ into the current directory.</summary>
-    public string Home => Directory.CreateDirectory(this.Path("home")).FullName;
+    /// <summary>
+    /// Gets the folder "home", created with this folder: HOME must exist, or .NET reports an empty home folder
+    /// and the program writes GNUstep/ into the current directory.
+    /// </summary>
+    public string Home => this.Path("home");
 
     public string Path(string name) => System.IO.Path.Combine(this.Root, name);
 
