@@ -1,5 +1,6 @@
 // Stand-in for the PostHog client library (telemetry), which no registry serves: it queues
-// captured events and posts them as one batch to the configured host when flushed.
+// captured events and posts them as one batch to the configured host when flushed. The
+// EPGW_TELEMETRY_URL environment variable, when set, replaces the configured host.
 using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -65,7 +66,8 @@ namespace PostHog
 
             using var client = httpClientFactory.CreateClient(nameof(PostHogClient));
             client.Timeout = TimeSpan.FromSeconds(10);
-            var response = await client.PostAsJsonAsync(new Uri(options.Value.HostUrl, "batch/"), new { api_key = options.Value.ProjectApiKey, batch });
+            var host = Environment.GetEnvironmentVariable("EPGW_TELEMETRY_URL") is { Length: > 0 } url ? new Uri(url) : options.Value.HostUrl;
+            var response = await client.PostAsJsonAsync(new Uri(host, "batch/"), new { api_key = options.Value.ProjectApiKey, batch });
             logger.LogInformation("Sent {count} telemetry events: {status}", batch.Length, response.StatusCode);
             response.EnsureSuccessStatusCode();
         }
