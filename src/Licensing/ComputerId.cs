@@ -1,4 +1,5 @@
 using System;
+using System.IO.Abstractions;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -9,6 +10,14 @@ namespace Keysight.Gateways.Licensing
     /// </summary>
     public abstract class ComputerId
     {
+        /// <summary>
+        /// Returns the <see cref="ComputerId"/> of the platform the program runs on.
+        /// </summary>
+        public static ComputerId ForThisPlatform(IFileSystem fileSystem) =>
+            OperatingSystem.IsWindows() ? new WindowsComputerId()
+            : OperatingSystem.IsMacOS() ? new OsxComputerId()
+            : new LinuxComputerId(fileSystem);
+
         /// <summary>
         /// Returns the identifier of this machine.
         /// </summary>

@@ -16,10 +16,7 @@ namespace Keysight.Gateways.Licensing
         {
             ArgumentNullException.ThrowIfNull(services);
 
-            return services.AddSingleton<ComputerId>(sp =>
-                OperatingSystem.IsWindows() ? new WindowsComputerId()
-                : OperatingSystem.IsMacOS() ? new OsxComputerId()
-                : new LinuxComputerId(sp.GetService<IFileSystem>() ?? new FileSystem()));
+            return services.AddSingleton(sp => ComputerId.ForThisPlatform(sp.GetService<IFileSystem>() ?? new FileSystem()));
         }
     }
 }

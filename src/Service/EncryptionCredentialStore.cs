@@ -1,12 +1,11 @@
 namespace Keysight.Gateways.Service;
 
 using System;
-using System.Diagnostics;
 using System.IO;
+using System.IO.Abstractions;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
-using Microsoft.Win32;
+using Keysight.Gateways.Licensing;
 
 /// <summary>
 /// Keeps passwords in the connection entry, encrypted with AES-GCM under a key derived from an
@@ -67,44 +66,17 @@ public class EncryptionCredentialStore : ICredentialStore
     }
 
     /// <summary>
-    /// Returns an identifier of this machine, falling back to the user and machine names.
+    /// Returns the identifier of this machine, falling back to the user and machine names.
     /// </summary>
     private static string GetMachineSecret()
     {
-        string? id = null;
-
         try
         {
-            if (OperatingSystem.IsWindows())
-            {
-                using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-                id = key?.GetValue("MachineGuid") as string;
-            }
-            else if (OperatingSystem.IsMacOS())
-            {
-                using var ioreg = Process.Start(new ProcessStartInfo("ioreg", "-rd1 -c IOPlatformExpertDevice") { RedirectStandardOutput = true, UseShellExecute = false });
-                var output = ioreg!.StandardOutput.ReadToEnd();
-                ioreg.WaitForExit();
-                var match = Regex.Match(output, "\"IOPlatformUUID\"\\s*=\\s*\"([^\"]+)\"");
-                id = match.Success ? match.Groups[1].Value : null;
-            }
-            else
-            {
-                foreach (var path in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
-                {
-                    if (File.Exists(path))
-                    {
-                        id = File.ReadAllText(path).Trim();
-                        break;
-                    }
-                }
-            }
+            return ComputerId.ForThisPlatform(new FileSystem()).CalculateComputerId();
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Security.SecurityException)
+        catch (Exception e) when (e is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or System.Security.SecurityException or PlatformNotSupportedException)
         {
-            id = null;
+            return $"{Environment.UserName}@{Environment.MachineName}";
         }
-
-        return string.IsNullOrEmpty(id) ? $"{Environment.UserName}@{Environment.MachineName}" : id;
     }
 }
