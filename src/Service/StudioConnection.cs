@@ -83,7 +83,21 @@ public class StudioConnection
             json["address"] = json["port"] is JsonNode port ? $"{host}:{port}" : host.ToString();
         }
 
-        this.ReadSecrets(json, null, shouldGetCredential);
+        MapSecrets(json, null, (propertyPath, stored) =>
+        {
+            if (!shouldGetCredential)
+            {
+                return null;
+            }
+
+            var password = this.credentialStore?.GetPassword(GetCredentialId(this.ConnectionId, propertyPath), stored);
+            if (password is null)
+            {
+                this.logger.LogWarning("The {property} of the connection {connection} could not be read from the credential store.", propertyPath, this.ConnectionId);
+            }
+
+            return password;
+        });
 
         var gateway = Program.Gateways.FirstOrDefault(g => string.Equals(g.ShortName, gatewayName, StringComparison.OrdinalIgnoreCase));
         GatewayConnectionOptions options = null;
@@ -127,7 +141,9 @@ public class StudioConnection
             json.Remove(key);
         }
 
-        SaveSecrets(json, null, options.ConnectionName, credentialStore);
+        MapSecrets(json, null, (propertyPath, secret) =>
+            (credentialStore ?? throw new InvalidOperationException($"No credential store is available to keep the {propertyPath} of the connection '{options.ConnectionName}'."))
+                .SavePassword(GetCredentialId(options.ConnectionName, propertyPath), secret));
 
         var dictionary = new NSDictionary();
         dictionary.Add(ConnectionIdKey, new NSString(options.ConnectionName));
@@ -145,49 +161,21 @@ public class StudioConnection
         return dictionary;
     }
 
-    private void ReadSecrets(JsonObject json, string path, bool shouldGetCredential)
+    /// <summary>
+    /// Replaces each secret string in <paramref name="json"/>, at any depth, with what <paramref name="map"/> returns for its property path and value.
+    /// </summary>
+    private static void MapSecrets(JsonObject json, string path, Func<string, string, string> map)
     {
         foreach (var (name, value) in json.ToList())
         {
             var propertyPath = path is null ? name : $"{path}.{name}";
             if (value is JsonObject child)
             {
-                this.ReadSecrets(child, propertyPath, shouldGetCredential);
-            }
-            else if (IsSecret(name) && value is JsonValue stored && stored.GetValueKind() == JsonValueKind.String)
-            {
-                string password = null;
-                if (shouldGetCredential)
-                {
-                    password = this.credentialStore?.GetPassword(GetCredentialId(this.ConnectionId, propertyPath), stored.GetValue<string>());
-                    if (password is null)
-                    {
-                        this.logger.LogWarning("The {property} of the connection {connection} could not be read from the credential store.", propertyPath, this.ConnectionId);
-                    }
-                }
-
-                json[name] = password;
-            }
-        }
-    }
-
-    private static void SaveSecrets(JsonObject json, string path, string connectionId, ICredentialStore credentialStore)
-    {
-        foreach (var (name, value) in json.ToList())
-        {
-            var propertyPath = path is null ? name : $"{path}.{name}";
-            if (value is JsonObject child)
-            {
-                SaveSecrets(child, propertyPath, connectionId, credentialStore);
+                MapSecrets(child, propertyPath, map);
             }
             else if (IsSecret(name) && value is JsonValue secret && secret.GetValueKind() == JsonValueKind.String)
             {
-                if (credentialStore is null)
-                {
-                    throw new InvalidOperationException($"No credential store is available to keep the {propertyPath} of the connection '{connectionId}'.");
-                }
-
-                json[name] = credentialStore.SavePassword(GetCredentialId(connectionId, propertyPath), secret.GetValue<string>());
+                json[name] = map(propertyPath, secret.GetValue<string>());
             }
         }
     }
