@@ -1,6 +1,5 @@
 // Stand-in for the test tool's runscript: the minimal RFB (VNC) client it uses (RFC 6143).
 using System.Buffers.Binary;
-using System.IO.Compression;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -178,36 +177,7 @@ public sealed class RfbClient : IDisposable
             return false;
         }
 
-        var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
-        {
-            for (int y = 0; y < this.Height; y++)
-            {
-                zlib.WriteByte(0); // filter: none
-                zlib.Write(this.Rgb, y * this.Width * 3, this.Width * 3);
-            }
-        }
-
-        // IHDR: width, height, bit depth 8, colour type 2 (RGB), default compression/filter/interlace.
-        byte[] header = [.. Big(this.Width), .. Big(this.Height), 8, 2, 0, 0, 0];
-        using var file = File.Create(path);
-        file.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", pixels.ToArray()), ("IEND", []) })
-        {
-            byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data];
-            uint crc = 0xFFFFFFFF;
-            foreach (var b in body)
-            {
-                crc ^= b;
-                for (int k = 0; k < 8; k++)
-                {
-                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-                }
-            }
-
-            file.Write([.. Big(data.Length), .. body, .. Big((int)~crc)]);
-        }
-
+        File.WriteAllBytes(path, Png.Encode(this.Width, this.Height, this.Rgb));
         return true;
     }
 
@@ -229,8 +199,6 @@ public sealed class RfbClient : IDisposable
     }
 
     private static int U16(byte[] buffer, int offset) => BinaryPrimitives.ReadUInt16BigEndian(buffer.AsSpan(offset));
-
-    private static byte[] Big(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     private byte[] ReadBytes(int count)
     {
