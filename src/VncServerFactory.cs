@@ -191,7 +191,7 @@ namespace Keysight.Gateways
                                         // authentication fails.
                                         if (context.Password == options.WebDriverEndpoint.Password)
                                         {
-                                            context.Principal = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity());
+                                            context.Principal = new System.Security.Claims.ClaimsPrincipal(new System.Security.Claims.ClaimsIdentity(context.Scheme.Name));
                                             context.Success();
                                         }
 

@@ -6,10 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Yarp.ReverseProxy.Configuration;
 
@@ -21,12 +17,6 @@ namespace Keysight.Gateways.WebDriver
     /// </summary>
     public class WebDriverProxy
     {
-        /// <summary>
-        /// The authorization policy of a session route when the WebDriver endpoint has a password: the request passed
-        /// authentication (the gateway's Basic principal has no authentication type, so "default" would refuse it).
-        /// </summary>
-        public const string AuthenticatedPolicy = "webdriver-authenticated";
-
         private readonly IHttpClientFactory httpClientFactory;
         private readonly ILogger<WebDriverProxy> logger;
 
@@ -37,16 +27,6 @@ namespace Keysight.Gateways.WebDriver
         {
             this.httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        }
-
-        /// <summary>
-        /// Adds the <see cref="AuthenticatedPolicy"/> to the authorization options, for when the endpoint uses authorization.
-        /// </summary>
-        public static IServiceCollection AddAuthenticatedPolicy(IServiceCollection services)
-        {
-            ArgumentNullException.ThrowIfNull(services);
-            return services.Configure<AuthorizationOptions>(options => options.AddPolicy(AuthenticatedPolicy, policy => policy.RequireAssertion(
-                context => context.Resource is HttpContext http && http.Features.Get<IAuthenticateResultFeature>()?.AuthenticateResult?.Succeeded == true)));
         }
 
         /// <summary>
@@ -156,7 +136,7 @@ namespace Keysight.Gateways.WebDriver
             {
                 RouteId = "webdriver-session",
                 ClusterId = "webdriver-upstream",
-                AuthorizationPolicy = requireAuthorization ? AuthenticatedPolicy : null,
+                AuthorizationPolicy = requireAuthorization ? "default" : null,
                 Match = new RouteMatch { Path = $"/wd/hub/session/{Uri.EscapeDataString(sessionId)}/{{**catch-all}}" },
                 Transforms = [new Dictionary<string, string> { ["PathRemovePrefix"] = "/wd/hub" }, credentials],
             };
