@@ -70,6 +70,17 @@ public sealed class StudioTests : IDisposable
         Assert.Equal(("s3cret!", "D"), (options.Password, options.Domain));
     }
 
+    /// <summary>The first Studio add into a home without the defaults file creates the file and saves the connection.</summary>
+    [Fact]
+    public async Task FirstAddCreatesTheDefaultsFile()
+    {
+        var added = await Cli.Run("add", "screenshot", "--name", "st1", "--imagePath", this.temp.RedPng(), "--settingStore", "Studio", "--settings", this.temp.Settings);
+        var list = await Cli.Run("list", "--settingStore", "Studio", "--settings", this.temp.Settings);
+
+        Assert.True(added.Code == 0, added.Error);
+        Assert.Equal($"st1\tscreenshot\n{Tutorial}\ttutorial", list.Out.Trim().ReplaceLineEndings("\n"));
+    }
+
     [Fact]
     public async Task TutorialConnectionCannotBeDeleted()
     {

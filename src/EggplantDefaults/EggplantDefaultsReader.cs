@@ -21,8 +21,7 @@ namespace Keysight.Gateways.EggplantDefaults
         {
             get
             {
-                // Throws if the defaults file is missing, because Content is then null.
-                return this.Content!.GetBoolean("StorePasswordsSecurely", false);
+                return this.Content?.GetBoolean("StorePasswordsSecurely", false) ?? false;
             }
         }
 
@@ -114,7 +113,8 @@ namespace Keysight.Gateways.EggplantDefaults
         {
             if (this.Content == null)
             {
-                throw new InvalidOperationException("Could not read the Eggplant defaults file.");
+                this.fileSystem.Directory.CreateDirectory(Path.GetDirectoryName(this.path)!);
+                this.Content = new NSDictionary();
             }
         }
 
