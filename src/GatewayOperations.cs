@@ -118,11 +118,26 @@ namespace Keysight.Gateways
         public void AddSauceEmulator(SauceDeviceGatewayOptions<SauceDesiredDeviceCapabilities> options, IGatewaySettingsStore store, SauceApiClient client) => this.Add(options, store);
 
         /// <summary>
-        /// Prepares this Windows machine for Citrix connections.
+        /// Prepares this Windows machine for Citrix connections: allows the ICA Client Object's simulation API (input and
+        /// screenshots) and live monitoring of sessions, in the 32- and 64-bit registry views.
         /// </summary>
         public void SetupCitrix()
         {
-            throw new PlatformNotSupportedException("Citrix connections are only supported on Windows.");
+            if (!OperatingSystem.IsWindows())
+            {
+                throw new PlatformNotSupportedException("Citrix connections are only supported on Windows.");
+            }
+
+            foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry32, Microsoft.Win32.RegistryView.Registry64 })
+            {
+                using var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, view);
+                using var key = machine.CreateSubKey(@"SOFTWARE\Citrix\ICA Client\CCM");
+                foreach (var name in new[] { "AllowSimulationAPI", "AllowLiveMonitoring" })
+                {
+                    key.SetValue(name, 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    Console.WriteLine($"Set {key.Name}\\{name} = 1 (REG_DWORD, {view}).");
+                }
+            }
         }
 
         /// <summary>

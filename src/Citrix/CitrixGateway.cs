@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.Citrix
 {
@@ -18,7 +19,17 @@ namespace Keysight.Gateways.Citrix
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var citrixOptions = (CitrixOptions)options ?? throw new ArgumentNullException(nameof(options));
+            if (!OperatingSystem.IsWindows())
+            {
+                throw new PlatformNotSupportedException($"The {this.ShortName} gateway needs Windows and the Citrix Workspace client.");
+            }
+
+            services.AddSingleton<Keysight.Gateways.VncConnection>(sp => new CitrixVncConnection(
+                citrixOptions,
+                sp.GetRequiredService<ILogger<CitrixVncConnection>>(),
+                sp.GetRequiredService<IHostApplicationLifetime>()));
         }
     }
 }
