@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading;
@@ -65,7 +66,7 @@ namespace Keysight.Gateways.Citrix
             }
 
             // The Workspace client registers a 32-bit in-process object, so a 64-bit process finds no class.
-            var notInstalled = $"The Citrix Workspace client is not installed: its ICA Client Object ({ProgId}) is not registered for this {(Environment.Is64BitProcess ? 64 : 32)}-bit process.";
+            var notInstalled = $"The Citrix Workspace client is not installed: {ProgId} is not registered for this {(Environment.Is64BitProcess ? 64 : 32)}-bit process.";
             var type = Type.GetTypeFromProgID(ProgId) ?? throw new InvalidOperationException(notInstalled);
             try
             {
@@ -84,16 +85,7 @@ namespace Keysight.Gateways.Citrix
             client.Application = this.options.Application;
             client.InitialProgram = "#" + this.options.Application;
             client.Launch = true;
-
-            var user = this.options.Username ?? string.Empty;
-            var slash = user.IndexOf('\\');
-            if (slash > 0)
-            {
-                client.Domain = user[..slash];
-                user = user[(slash + 1)..];
-            }
-
-            client.Username = user;
+            client.Username = this.options.Username;
             client.SetProp("Password", this.options.Password ?? string.Empty);
             client.DesiredHRes = width;
             client.DesiredVRes = height;
@@ -176,15 +168,14 @@ namespace Keysight.Gateways.Citrix
             try
             {
                 // ICO's MouseButton values: left 1, right 2, middle 4; VNC's mask bits: left 1, middle 2, right 4.
-                var held = ToIcoButtons(buttonMask);
-                mouse.SendMouseMove(held, 0, x, y);
-                foreach (var bit in new[] { 1, 2, 4 })
+                mouse.SendMouseMove(ToIcoButtons(buttonMask), 0, x, y);
+                foreach (var bit in new[] { 1, 2, 4 }.Where(bit => (changed & bit) != 0))
                 {
-                    if ((changed & bit) != 0 && (buttonMask & bit) != 0)
+                    if ((buttonMask & bit) != 0)
                     {
                         mouse.SendMouseDown(ToIcoButtons(bit), 0, x, y);
                     }
-                    else if ((changed & bit) != 0)
+                    else
                     {
                         mouse.SendMouseUp(ToIcoButtons(bit), 0, x, y);
                     }
