@@ -1,5 +1,6 @@
 // Stand-in for the Sauce Labs hosts of a data center (ondemand WebDriver hub and api REST API): W3C WebDriver
 // sessions that draw a generated screen reflecting the actions they receive, app storage, real device status and jobs.
+// Its WebDriver hub also stands in for an Appium server (the appium verb: no credentials, routes without a prefix).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -13,9 +14,11 @@ using System.Text.RegularExpressions;
 namespace StandIns;
 
 /// <summary>
-/// The <c>sauce</c> verb: <c>sauce [--port N] [--user U --apiKey K] [--size WxH]</c>; port 0 picks a free port.
+/// The <c>sauce</c> verb: <c>sauce [--port N] [--prefix P] [--user U --apiKey K] [--size WxH]</c>; port 0 picks a free port.
+/// The WebDriver routes are served under the prefix (<c>/wd/hub</c>; <c>""</c> for none).
 /// </summary>
-public sealed class SauceStandIn
+/// <param name="anonymous">Whether requests without credentials are accepted, as a local WebDriver server does.</param>
+public sealed class SauceStandIn(bool anonymous = false) : IDisposable
 {
     /// <summary>Writes JSON without escaping '+' and other HTML-sensitive characters (base64 screenshots stay readable).</summary>
     private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -30,6 +33,8 @@ public sealed class SauceStandIn
     private readonly ConcurrentDictionary<string, Queue<string>> devices = new();
 
     private string? expectedAuthorization;
+    private string prefix = string.Empty;
+    private HttpListener? listener;
     private int width = 320, height = 240;
 
     /// <summary>
@@ -38,6 +43,7 @@ public sealed class SauceStandIn
     public int Run(string[] args)
     {
         int port = 4444;
+        var prefix = anonymous ? string.Empty : "/wd/hub";
         string? user = null, apiKey = null;
         try
         {
@@ -47,6 +53,7 @@ public sealed class SauceStandIn
                 switch (args[i])
                 {
                     case "--port": port = int.Parse(Value(), CultureInfo.InvariantCulture); break;
+                    case "--prefix": prefix = Value(); break;
                     case "--user": user = Value(); break;
                     case "--apiKey": apiKey = Value(); break;
                     case "--size":
@@ -60,12 +67,25 @@ public sealed class SauceStandIn
         catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException or IndexOutOfRangeException)
         {
             Console.Error.WriteLine($"sauce: {ex.Message}");
-            Console.Error.WriteLine("Usage: sauce [--port N] [--user U --apiKey K] [--size WxH]");
+            Console.Error.WriteLine("Usage: sauce [--port N] [--prefix P] [--user U --apiKey K] [--size WxH]");
             return 1;
         }
 
         // Without --user any Basic credentials are accepted.
         this.expectedAuthorization = user is null ? null : "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{apiKey}"));
+        Console.WriteLine($"Listening on http://127.0.0.1:{this.Start(port, prefix)}");
+        Thread.Sleep(Timeout.Infinite);
+        return 0;
+    }
+
+    /// <summary>
+    /// Serves in the background on 127.0.0.1:<paramref name="port"/> (0 picks a free port), with the WebDriver
+    /// routes under <paramref name="prefix"/> (for example <c>/wd/hub</c>, or <c>""</c>); returns the port.
+    /// </summary>
+    public int Start(int port, string prefix)
+    {
+        ArgumentNullException.ThrowIfNull(prefix);
+        this.prefix = prefix.Trim('/').Length == 0 ? string.Empty : "/" + prefix.Trim('/');
         this.storage["a1b2c3d4-0000-4000-8000-000000000001"] = ("demo.apk", 1024, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         this.devices["iPhone_12_real"] = new(["AVAILABLE"]);
         this.devices["Google_Pixel_5_real"] = new(["IN_USE", "CLEANING", "AVAILABLE"]);
@@ -78,19 +98,32 @@ public sealed class SauceStandIn
             probe.Stop();
         }
 
-        using var listener = new HttpListener();
+        var listener = this.listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Prefixes.Add($"http://localhost:{port}/");
         listener.Start();
-        Console.WriteLine($"Listening on http://127.0.0.1:{port}");
-        while (listener.IsListening)
+        _ = Task.Run(async () =>
         {
-            var context = listener.GetContext();
-            _ = Task.Run(() => this.Handle(context));
-        }
-
-        return 0;
+            while (listener.IsListening)
+            {
+                try
+                {
+                    var context = await listener.GetContextAsync();
+                    _ = Task.Run(() => this.Handle(context));
+                }
+                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException)
+                {
+                    return;
+                }
+            }
+        });
+        return port;
     }
+
+    /// <summary>
+    /// Stops serving.
+    /// </summary>
+    public void Dispose() => this.listener?.Close();
 
     private static void Log(string message) => Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {message}");
 
@@ -102,7 +135,7 @@ public sealed class SauceStandIn
         JsonNode? answer;
         try
         {
-            if (this.expectedAuthorization is null ? request.Headers["Authorization"]?.StartsWith("Basic ", StringComparison.Ordinal) != true : request.Headers["Authorization"] != this.expectedAuthorization)
+            if (!anonymous && (this.expectedAuthorization is null ? request.Headers["Authorization"]?.StartsWith("Basic ", StringComparison.Ordinal) != true : request.Headers["Authorization"] != this.expectedAuthorization))
             {
                 (status, answer) = (401, Error("unauthorized", "Basic credentials (user and access key) are required."));
             }
@@ -135,12 +168,12 @@ public sealed class SauceStandIn
     {
         var method = request.HttpMethod;
         var body = Encoding.UTF8.GetString(content);
-        if (path == "/wd/hub/session" && method == "POST")
+        if (path == this.prefix + "/session" && method == "POST")
         {
             return (200, Value(this.NewSession(body)));
         }
 
-        var match = Regex.Match(path, "^/wd/hub/session/([^/]+)(/.*)?$");
+        var match = Regex.Match(path, $"^{Regex.Escape(this.prefix)}/session/([^/]+)(/.*)?$");
         if (match.Success)
         {
             if (!this.sessions.TryGetValue(match.Groups[1].Value, out var session) || session.Deleted)
