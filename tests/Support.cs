@@ -3,7 +3,7 @@ using System.IO.Abstractions;
 using System.Net;
 using System.Net.Sockets;
 using SkiaSharp;
-using StandIns;
+using Keysight.Vnc.RemoteViewing;
 using Xunit;
 
 namespace Keysight.Gateways.Tests;
@@ -117,16 +117,16 @@ public static class Cli
     }
 
     /// <summary>Connects an RFB client, retrying while the port does not listen yet (at most 15 s).</summary>
-    public static async Task<RfbClient> ConnectVnc(int port)
+    public static async Task<VncClient> ConnectVnc(int port)
     {
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (true)
         {
             try
             {
-                return RfbClient.Connect("127.0.0.1", port, null, TimeSpan.FromSeconds(10));
+                return await VncClient.ConnectAsync($"127.0.0.1:{port}", null, CancellationToken.None);
             }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
+            catch (IOException ex) when (ex.InnerException is SocketException && DateTime.UtcNow < deadline)
             {
                 await Task.Delay(100);
             }

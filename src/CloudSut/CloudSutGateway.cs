@@ -1,6 +1,8 @@
 using System;
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.CloudSut
 {
@@ -18,7 +20,16 @@ namespace Keysight.Gateways.CloudSut
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            ArgumentNullException.ThrowIfNull(options);
+            var dai = ((CloudSutOptions)options).DaiOptions ?? new DaiClientOptions();
+            services.AddHttpClient(nameof(CloudSutConnection));
+            services.AddSingleton<VncConnection>(provider => new CloudSutConnection(
+                options.ConnectionDisplayName ?? options.ConnectionName ?? this.ShortName,
+                dai,
+                provider.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(CloudSutConnection)),
+                provider.GetRequiredService<ILogger<CloudSutConnection>>(),
+                provider.GetService<IHostApplicationLifetime>()));
         }
     }
 }

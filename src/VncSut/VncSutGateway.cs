@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.VncSut
 {
@@ -18,7 +19,15 @@ namespace Keysight.Gateways.VncSut
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            ArgumentNullException.ThrowIfNull(options);
+            var vnc = (VncSutOptions)options;
+            services.AddSingleton<VncConnection>(provider => new VncSutConnection(
+                options.ConnectionDisplayName ?? options.ConnectionName ?? this.ShortName,
+                vnc.Address,
+                vnc.Password,
+                provider.GetRequiredService<ILogger<VncSutConnection>>(),
+                provider.GetService<IHostApplicationLifetime>()));
         }
     }
 }

@@ -3,6 +3,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Xml.Linq;
+using Keysight.Vnc.RemoteViewing;
 
 namespace StandIns;
 
@@ -81,11 +82,13 @@ public sealed class RunscriptStandIn
                 .ToList();
 
             Console.WriteLine($"Connecting to VNC server {host}:{port}");
-            using var vnc = RfbClient.Connect(host, port, password, Timeout);
-            Console.WriteLine($"Connected to '{vnc.Name}' ({vnc.Width}x{vnc.Height}, {vnc.BitsPerPixel} bpp)");
+            using var cancel = new CancellationTokenSource(Timeout);
+            using var vnc = VncClient.ConnectAsync(host.Contains(':') ? $"[{host}]:{port}" : $"{host}:{port}", password, cancel.Token).GetAwaiter().GetResult();
+            Console.WriteLine($"Connected to '{vnc.Name}' ({vnc.Width}x{vnc.Height})");
             this.Log("Connect", $"Connected to '{vnc.Name}' ({vnc.Width}x{vnc.Height}) at {host}:{port}", vnc.ServerVersion);
-            if (vnc.SavePng(Path.Combine(runDir, "Screenshot.png")))
+            if (vnc.Width > 0 && vnc.Height > 0)
             {
+                File.WriteAllBytes(Path.Combine(runDir, "Screenshot.png"), Png.Encode(vnc.Width, vnc.Height, vnc.Rgb));
                 this.Log("CaptureScreen", "Screenshot.png", $"{vnc.Width}x{vnc.Height}");
             }
 
