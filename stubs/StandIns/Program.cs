@@ -18,8 +18,9 @@ public static class Program
                 return new RunscriptStandIn().Run(args[1..]);
             case "sauce": return new SauceStandIn().Run(args[1..]);
             case "appium": return new SauceStandIn(anonymous: true).Run(args[1..]);
+            case "dai": return new DaiStandIn().Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, dai");
                 return 2;
         }
     }
