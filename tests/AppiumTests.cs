@@ -46,6 +46,7 @@ public sealed class AppiumTests : IDisposable
         using (var client = await Cli.ConnectVnc(vncPort))
         {
             Assert.Equal(("ap", 320, 240), (client.Name, client.Width, client.Height));
+            await Cli.WaitForPort(webDriverPort);
             var session = await this.http.GetFromJsonAsync<JsonNode>($"http://127.0.0.1:{webDriverPort}/wd/hub/session");
             id = (string)session!["value"]!["sessionId"]!;
             var rect = await this.http.GetFromJsonAsync<JsonNode>($"http://127.0.0.1:{webDriverPort}/wd/hub/session/{id}/window/rect");

@@ -116,6 +116,25 @@ public static class Cli
         return port;
     }
 
+    /// <summary>Waits until something listens on the port (at most 15 s).</summary>
+    public static async Task WaitForPort(int port)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (true)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                return;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(100);
+            }
+        }
+    }
+
     /// <summary>Connects an RFB client, retrying while the port does not listen yet (at most 15 s).</summary>
     public static async Task<VncClient> ConnectVnc(int port)
     {
