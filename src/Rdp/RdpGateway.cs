@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.Rdp
 {
@@ -18,7 +19,9 @@ namespace Keysight.Gateways.Rdp
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var rdpOptions = (RdpOptions)options ?? throw new ArgumentNullException(nameof(options));
+            services.AddSingleton<VncConnection>(provider => new RdpVncConnection(rdpOptions, provider.GetRequiredService<ILogger<RdpVncConnection>>(), provider.GetService<IHostApplicationLifetime>()));
         }
     }
 }
