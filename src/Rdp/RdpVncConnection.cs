@@ -28,7 +28,7 @@ namespace Keysight.Gateways.Rdp
         private readonly TaskCompletionSource connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly InstanceCallback preConnect;
         private readonly InstanceCallback postConnect;
-        private readonly InstanceCallback paint = context => 1;
+        private readonly InstanceCallback paint;
         private readonly InstanceCallback resize;
         private IntPtr instance;
         private IntPtr context;
@@ -37,6 +37,7 @@ namespace Keysight.Gateways.Rdp
         private volatile bool stopping;
         private VncFramebuffer? last;
         private int lastButtons;
+        private long painted;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="RdpVncConnection"/> class.
@@ -54,6 +55,11 @@ namespace Keysight.Gateways.Rdp
             this.preConnect = this.OnPreConnect;
             this.postConnect = this.OnPostConnect;
             this.resize = this.OnDesktopResize;
+            this.paint = context =>
+            {
+                this.painted = Environment.TickCount64;
+                return 1;
+            };
         }
 
         /// <inheritdoc/>
@@ -389,14 +395,20 @@ namespace Keysight.Gateways.Rdp
 
                 // Ask for the whole screen: a server sends only what changes after activation.
                 var refresh = Marshal.GetDelegateForFunctionPointer<RefreshRect>(Marshal.ReadIntPtr(Slot(this.context, ContextUpdate), UpdateRefreshRect));
+                this.painted = 0;
                 refresh(this.context, 1, [0, 0, (ushort)(frame.Width - 1), (ushort)(frame.Height - 1)]);
-                this.connected.TrySetResult();
                 this.Loop();
+                if (!this.connected.Task.IsCompleted)
+                {
+                    throw new InvalidOperationException($"The RDP session on {this.options.ServerHostname}:{this.options.ServerPort} ended before its first frame: {this.LastError()}");
+                }
             }
             catch (Exception ex)
             {
-                this.connected.TrySetException(ex);
-                this.logger.LogError(ex, "The RDP connection failed.");
+                if (!this.connected.TrySetException(ex))
+                {
+                    this.logger.LogError(ex, "The RDP connection failed.");
+                }
             }
             finally
             {
@@ -430,6 +442,7 @@ namespace Keysight.Gateways.Rdp
         private void Loop()
         {
             var handles = new IntPtr[64];
+            var firstFrame = DateTime.UtcNow.AddSeconds(5);
             while (!this.stopping && freerdp_shall_disconnect(this.instance) == 0)
             {
                 var count = freerdp_get_event_handles(this.context, handles, 63);
@@ -454,6 +467,12 @@ namespace Keysight.Gateways.Rdp
                         this.logger.LogWarning("The RDP session ended: {Reason}", this.LastError());
                         break;
                     }
+                }
+
+                // The start completes once the screen has been drawn and no update came for half a second (or after five seconds).
+                if ((this.painted != 0 && Environment.TickCount64 - this.painted > 500) || DateTime.UtcNow > firstFrame)
+                {
+                    this.connected.TrySetResult();
                 }
             }
         }

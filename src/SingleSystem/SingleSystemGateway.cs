@@ -1,6 +1,8 @@
 using System;
+using Keysight.Gateways.Rdp;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.SingleSystem
 {
@@ -9,6 +11,11 @@ namespace Keysight.Gateways.SingleSystem
     /// </summary>
     public class SingleSystemGateway : Keysight.Gateways.Gateway
     {
+        /// <summary>
+        /// The setting that points the connection at another RDP port of this machine (for testing).
+        /// </summary>
+        public const string PortVariable = "EPGW_SINGLE_SYSTEM_PORT";
+
         /// <inheritdoc/>
         public override string ShortName => "single-system";
 
@@ -18,7 +25,30 @@ namespace Keysight.Gateways.SingleSystem
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var single = (SingleSystemOptions)options ?? throw new ArgumentNullException(nameof(options));
+
+            // The RDP connection to this machine: the child session on Windows, the local RDP server elsewhere.
+            var rdp = new RdpOptions
+            {
+                GatewayName = single.GatewayName,
+                ConnectionName = single.ConnectionName,
+                ConnectionDisplayName = single.ConnectionDisplayName,
+                ServerHostname = "127.0.0.1",
+                ServerPort = new GatewayEnvironmentVariables().GetIntValue(PortVariable) ?? 3389,
+                Username = single.Username,
+                Password = single.Password,
+                Domain = single.Domain,
+                Resolution = single.Resolution,
+                RdpRdpSecurity = true,
+                RdpTlsSecurity = true,
+                RdpNlaSecurity = true,
+                RdpAuthentication = true,
+                RdpNegotiateSecurity = true,
+                RdpIgnoreCertificate = true,
+                RdpNumOfMonitors = 1,
+            };
+            services.AddSingleton<VncConnection>(provider => new RdpVncConnection(rdp, provider.GetRequiredService<ILogger<RdpVncConnection>>(), provider.GetService<IHostApplicationLifetime>(), single.Scale));
         }
     }
 }
