@@ -158,7 +158,19 @@ namespace Keysight.Gateways
         /// </summary>
         public Task ListReaders(ConsoleWriter consoleWriter, CancellationToken cancellationToken)
         {
-            throw new NotSupportedException();
+            ArgumentNullException.ThrowIfNull(consoleWriter);
+            try
+            {
+                consoleWriter.Write(new EpgwListReaderMessage { Readers = SmartcardReaders.List() });
+            }
+            catch (InvalidOperationException ex)
+            {
+                // The message carries PC/SC's reason; the exception gives the non-zero exit code.
+                consoleWriter.Write(new EpgwListReaderMessage { Error = ex.Message });
+                throw;
+            }
+
+            return Task.CompletedTask;
         }
 
         /// <summary>

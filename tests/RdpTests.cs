@@ -185,3 +185,79 @@ public class RdpKeyTests
         Assert.Equal(scancode, RdpVncConnection.ToScancode(keySym));
     }
 }
+
+/// <summary>
+/// pcscd with the vsmartcard-vpcd virtual reader; started (and killed at the end) only when PC/SC does not answer.
+/// </summary>
+public sealed class Pcscd : IDisposable
+{
+    private readonly Process? process;
+
+    public Pcscd()
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            try
+            {
+                if (SmartcardReaders.List().Any(r => r.StartsWith("Virtual PCD")))
+                {
+                    return;
+                }
+            }
+            catch (InvalidOperationException) when (i < 99)
+            {
+                this.process ??= Process.Start(new ProcessStartInfo("pcscd", "--foreground") { RedirectStandardOutput = true });
+                this.process?.BeginOutputReadLine();
+            }
+
+            Thread.Sleep(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        this.process?.Kill();
+        this.process?.WaitForExit();
+    }
+}
+
+/// <summary>
+/// rdp list-readers and the reader check of a smartcard connection, against the virtual reader.
+/// </summary>
+[Collection("Environment")]
+public sealed class SmartcardTests : IClassFixture<Pcscd>, IDisposable
+{
+    private readonly TempFolder temp = new();
+    private readonly EnvironmentScope environment = new();
+
+    public SmartcardTests(Pcscd pcscd)
+    {
+        this.environment.Set("HOME", this.temp.Home);
+    }
+
+    public void Dispose()
+    {
+        this.environment.Dispose();
+        this.temp.Dispose();
+    }
+
+    [Fact]
+    public async Task ListReadersNamesTheVirtualReader()
+    {
+        var (code, output, _) = await Cli.Run("rdp", "list-readers", "--style", "Yaml");
+
+        Assert.Equal(0, code);
+        Assert.Contains("- Virtual PCD 00 00", output);
+    }
+
+    [Fact]
+    public async Task AnUnknownReaderFailsTheStart()
+    {
+        Assert.Equal(0, (await Cli.Run("add", "rdp", "smartcard", "--name", "sc", "--serverHostname", "127.0.0.1", "--username", "u", "--pin", "1234", "--readerName", "No Such Reader", "--settings", this.temp.Settings)).Code);
+
+        var (code, output, error) = await Cli.Run("test", "sc", "--vncPort", "0", "--settings", this.temp.Settings);
+
+        Assert.NotEqual(0, code);
+        Assert.Contains("The smartcard reader 'No Such Reader' is not among the readers PC/SC lists: 'Virtual PCD 00 00'", output + error);
+    }
+}

@@ -160,7 +160,7 @@ namespace Keysight.Gateways.Rdp
         public static extern int freerdp_client_load_addins(IntPtr channels, IntPtr settings);
 
         [DllImport(Client)]
-        public static extern int freerdp_client_add_device_channel(IntPtr settings, nuint count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string[] parameters);
+        public static extern int freerdp_client_add_device_channel(IntPtr settings, nuint count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] parameters);
 
         [DllImport(WinPr)]
         public static extern uint WaitForMultipleObjects(uint count, IntPtr[] handles, int waitAll, uint milliseconds);

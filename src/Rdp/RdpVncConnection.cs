@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -128,12 +129,23 @@ namespace Keysight.Gateways.Rdp
         /// <inheritdoc/>
         public override async Task Connect(CancellationToken cancellationToken)
         {
-            if (this.options.RdpVersion == 3)
+            // The smartcard binder records rdpVersion 3 for every smartcard connection (no option chooses it);
+            // FreeRDP 2 does smartcard logon as well, so only a plain connection that asks for 3 fails.
+            if (this.options.RdpVersion == 3 && !this.options.SmartcardLogon)
             {
                 throw new NotSupportedException("The connection asks for FreeRDP 3 (rdpVersion 3), but only FreeRDP 2 is available on this system (Debian 12 does not provide FreeRDP 3). Use rdpVersion 2.");
             }
 
             this.Size();
+            if (this.options.SmartcardLogon && !string.IsNullOrEmpty(this.options.ReaderName))
+            {
+                var readers = SmartcardReaders.List();
+                if (Array.IndexOf(readers, this.options.ReaderName) < 0)
+                {
+                    throw new InvalidOperationException($"The smartcard reader '{this.options.ReaderName}' is not among the readers PC/SC lists: {string.Join(", ", readers.Select(r => $"'{r}'"))}.");
+                }
+            }
+
             logSink = this.logger;
             this.thread = new Thread(this.Run) { IsBackground = true, Name = "FreeRDP" };
             this.thread.Start();
