@@ -19,6 +19,7 @@ namespace Keysight.Gateways.Rdp
     {
         private static readonly LogCallback LogMessage = OnLogMessage;
         private static ILogger? logSink;
+        private static int logRouted;
 
         private readonly RdpOptions options;
         private readonly ILogger logger;
@@ -237,6 +238,12 @@ namespace Keysight.Gateways.Rdp
 
         private static void RouteLog()
         {
+            // Once per process: FreeRDP's root log goes to the ILogger of the latest connection.
+            if (Interlocked.Exchange(ref logRouted, 1) != 0)
+            {
+                return;
+            }
+
             var root = WLog_GetRoot();
             WLog_SetLogLevel(root, WLogInfo);
             WLog_SetLogAppenderType(root, WLogAppenderCallback);
@@ -327,7 +334,8 @@ namespace Keysight.Gateways.Rdp
                 Bool(PasswordIsSmartcardPin, true);
                 Bool(DeviceRedirection, true);
                 Bool(RedirectSmartCards, true);
-                freerdp_client_add_device_channel(settings, 2, ["smartcard", o.ReaderName ?? string.Empty]);
+                string[] device = string.IsNullOrEmpty(o.ReaderName) ? ["smartcard"] : ["smartcard", o.ReaderName];
+                freerdp_client_add_device_channel(settings, (nuint)device.Length, device);
                 this.logger.LogInformation("Asking FreeRDP for smartcard logon with reader '{Reader}'.", o.ReaderName);
             }
         }
