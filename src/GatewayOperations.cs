@@ -128,9 +128,18 @@ namespace Keysight.Gateways
         /// <summary>
         /// Configures an iOS device for H.264 streaming.
         /// </summary>
-        public Task SetupiOS(string udid, DeviceServiceProvider serviceProvider)
+        public async Task SetupiOS(string udid, DeviceServiceProvider serviceProvider)
         {
-            throw new NotSupportedException("No iOS device can be reached from this machine.");
+            ArgumentNullException.ThrowIfNull(serviceProvider);
+
+            var device = await serviceProvider.GetRequiredService<AppleDevices.DeviceConnector>().FindDeviceAsync(udid, CancellationToken.None).ConfigureAwait(false);
+            var enabled = await serviceProvider.GetRequiredService<AppleDevices.ScreenMirrorSwitch>().EnableAsync(device, CancellationToken.None).ConfigureAwait(false);
+            if (!enabled)
+            {
+                throw new InvalidOperationException($"The device {device.Udid} did not switch to its screen-mirroring configuration.");
+            }
+
+            Console.WriteLine($"The device {device.Udid} is in its screen-mirroring configuration.");
         }
 
         /// <summary>

@@ -108,6 +108,11 @@ namespace Kaponata.iOS.DependencyInjection
         /// </summary>
         public static IServiceCollection AddAppleServices(this IServiceCollection services)
         {
+            services.AddSingleton(_ => new AppleDevices.MuxerClient());
+            services.AddSingleton<AppleDevices.DeviceConnector>();
+            services.AddSingleton<AppleDevices.InstallationProxy>();
+            services.AddSingleton<AppleDevices.AfcClient>();
+            services.AddSingleton<AppleDevices.DeveloperModeService>();
             return services;
         }
     }

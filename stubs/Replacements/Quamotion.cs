@@ -12,7 +12,7 @@ namespace Quamotion.iOS.Instruments
         /// <summary>
         /// Registers the instruments services.
         /// </summary>
-        public static IServiceCollection AddInstruments(this IServiceCollection services) => services;
+        public static IServiceCollection AddInstruments(this IServiceCollection services) => services.AddSingleton<AppleDevices.ProcessControl>();
     }
 }
 
@@ -26,6 +26,6 @@ namespace Quamotion.iOS.ScreenMirror
         /// <summary>
         /// Registers the H.264 screen mirroring services.
         /// </summary>
-        public static IServiceCollection UseValeria(IServiceCollection services) => services;
+        public static IServiceCollection UseValeria(IServiceCollection services) => services.AddSingleton<AppleDevices.ScreenMirrorSwitch>();
     }
 }
