@@ -113,6 +113,7 @@ namespace Kaponata.iOS.DependencyInjection
             services.AddSingleton<AppleDevices.InstallationProxy>();
             services.AddSingleton<AppleDevices.AfcClient>();
             services.AddSingleton<AppleDevices.DeveloperModeService>();
+            services.AddSingleton<AppleDevices.ImageMounter>();
             return services;
         }
     }

@@ -235,6 +235,8 @@ public sealed class iOSDeviceStandIn : IDisposable
 
         public int SpringBoardRestarts { get; private set; }
 
+        public bool ImageMounted { get; private set; }
+
         /// <summary>Returns the handler of a device port, or null when nothing listens there.</summary>
         public Func<Stream, Task>? Handler(int port) => port switch
         {
@@ -245,6 +247,7 @@ public sealed class iOSDeviceStandIn : IDisposable
                 "com.apple.afc" => this.Afc,
                 "com.apple.amfi.lockdown" => this.DeveloperModeService,
                 "com.apple.screenmirroring.switch" => this.ScreenMirrorSwitch,
+                "com.apple.mobile.mobile_image_mounter" => this.ImageMounter,
                 _ => this.ProcessControl,
             },
             _ => null,
@@ -455,6 +458,36 @@ public sealed class iOSDeviceStandIn : IDisposable
             this.ScreenMirroring = true;
             this.Log("switched to the screen-mirroring configuration");
             await WritePlist(stream, new NSDictionary { { "Enabled", true } });
+        }
+
+        /// <summary>Image mounter: LookupImage, ReceiveBytes (then the image) and MountImage of a Developer image.</summary>
+        private async Task ImageMounter(Stream stream)
+        {
+            var received = 0;
+            while (await ReadPlist(stream) is { } request)
+            {
+                var reply = new NSDictionary { { "Status", "Complete" } };
+                switch (request["Command"].ToString())
+                {
+                    case "LookupImage":
+                        reply.Add("ImageSignature", new NSArray(this.ImageMounted ? [new NSData(new byte[16])] : []));
+                        break;
+                    case "ReceiveBytes":
+                        received = ((NSNumber)request["ImageSize"]).ToInt();
+                        await WritePlist(stream, new NSDictionary { { "Status", "ReceiveBytesAck" } });
+                        await stream.ReadExactlyAsync(new byte[received]);
+                        break;
+                    case "MountImage" when received > 0:
+                        this.ImageMounted = true;
+                        this.Log($"mounted the developer disk image ({received} bytes)");
+                        break;
+                    default:
+                        reply = new NSDictionary { { "Error", "ImageMountFailed" } };
+                        break;
+                }
+
+                await WritePlist(stream, reply);
+            }
         }
 
         private async Task ProcessControl(Stream stream)

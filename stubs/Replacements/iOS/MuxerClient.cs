@@ -101,6 +101,44 @@ namespace AppleDevices
             return stream;
         }
 
+        /// <summary>
+        /// Relays each connection accepted on <paramref name="listener"/> to a port of a device until the listener stops.
+        /// </summary>
+        public async Task ForwardAsync(TcpListener listener, MuxerDevice device, int port, CancellationToken cancellationToken)
+        {
+            ArgumentNullException.ThrowIfNull(listener);
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException)
+                {
+                    return;
+                }
+
+                _ = Task.Run(
+                    async () =>
+                    {
+                        using (client)
+                        {
+                            try
+                            {
+                                using var local = client.GetStream();
+                                using var remote = await this.ConnectAsync(device, port, cancellationToken).ConfigureAwait(false);
+                                await Task.WhenAny(local.CopyToAsync(remote, cancellationToken), remote.CopyToAsync(local, cancellationToken)).ConfigureAwait(false);
+                            }
+                            catch (Exception ex) when (ex is IOException or OperationCanceledException)
+                            {
+                            }
+                        }
+                    },
+                    CancellationToken.None);
+            }
+        }
+
         private async Task<Stream> OpenAsync(CancellationToken cancellationToken)
         {
             var endpoint = ParseAddress(this.Address);
