@@ -17,9 +17,10 @@ public static class Program
             case "runscript":
                 return new RunscriptStandIn().Run(args[1..]);
             case "sauce": return new SauceStandIn().Run(args[1..]);
+            case "appium": return new SauceStandIn(anonymous: true).Run(args[1..]);
             case "ios-device": return iOSDeviceStandIn.Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, ios-device");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, ios-device");
                 return 2;
         }
     }
