@@ -9,7 +9,7 @@ using Xunit;
 namespace Keysight.Gateways.Tests;
 
 /// <summary>
-/// The ios commands and "setup ios" against the ios-device stand-in with two devices (USBMUXD_SOCKET_ADDRESS).
+/// The ios commands, "setup ios" and the ios gateway against the ios-device stand-in with two devices (USBMUXD_SOCKET_ADDRESS).
 /// </summary>
 [Collection("Environment")]
 public sealed class iOSTests : IDisposable
@@ -149,6 +149,46 @@ public sealed class iOSTests : IDisposable
 
         Assert.Equal(("i", U2), ((string?)tunnel["Connection"], (string?)tunnel["Udid"]));
         Assert.Contains("<string>com.apple.mobile.lockdown</string>", Encoding.UTF8.GetString(reply, 0, read));
+    }
+
+    /// <summary>
+    /// "vnc" mounts the missing developer disk image, restarts SpringBoard as asked and serves the WebDriverAgent session.
+    /// </summary>
+    [Fact]
+    public async Task VncServesTheWebDriverAgentSession()
+    {
+        Directory.CreateDirectory(this.temp.Path("ddi/17.4"));
+        File.WriteAllBytes(this.temp.Path("ddi/17.4/DeveloperDiskImage.dmg"), new byte[64]);
+        File.WriteAllBytes(this.temp.Path("ddi/17.4/DeveloperDiskImage.dmg.signature"), new byte[8]);
+        await Cli.Run("add", "ios", "--name", "i", "--udid", U1, "--developerDiskLocation", this.temp.Path("ddi"), "--restartSpringboard", "--settings", this.temp.Settings);
+        var (vncPort, webDriverPort) = (Cli.FreePort(), Cli.FreePort());
+
+        var run = Cli.Run("vnc", "i", "--vncPort", $"{vncPort}", "--webDriverPort", $"{webDriverPort}", "--singleConnection", "--settings", this.temp.Settings);
+        using (var client = await Cli.ConnectVnc(vncPort))
+        {
+            using var http = new HttpClient();
+            var session = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{webDriverPort}/wd/hub/session"))!["value"]!;
+            Assert.Equal(("i", 320, 240), (client.Name, client.Width, client.Height));
+            Assert.Equal(100, (int)session["capabilities"]!["appium:mjpegServerScreenshotQuality"]!);
+        }
+
+        Assert.Equal(0, (await run.WaitAsync(TimeSpan.FromSeconds(20))).Code);
+        Assert.Equal((true, 1), (this.devices.Devices[0].ImageMounted, this.devices.Devices[0].SpringBoardRestarts));
+    }
+
+    /// <summary>
+    /// A mounted image is not mounted again (the location holds none, which would fail), and SpringBoard is left alone unless asked.
+    /// </summary>
+    [Fact]
+    public async Task TestLeavesAMountedImageAndSpringBoardAlone()
+    {
+        this.devices.Devices[1].ImageMounted = true;
+        await Cli.Run("add", "ios", "--name", "i", "--udid", U2, "--developerDiskLocation", this.temp.Path("empty"), "--settings", this.temp.Settings);
+
+        var (code, _, error) = await Cli.Run("test", "i", "--vncPort", "0", "--webDriverPort", "0", "--settings", this.temp.Settings);
+
+        Assert.True(code == 0, error);
+        Assert.Equal(0, this.devices.Devices[1].SpringBoardRestarts);
     }
 
     private static JsonNode Last(string output) => JsonNode.Parse(output.Trim().Split('\n')[^1])!;

@@ -1,6 +1,9 @@
 using System;
+using Kaponata.iOS.DependencyInjection;
+using Keysight.SauceLabs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Quamotion.iOS.Instruments;
 
 namespace Keysight.Gateways.iOS
 {
@@ -18,7 +21,11 @@ namespace Keysight.Gateways.iOS
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var iosOptions = options as iOSOptions ?? throw new ArgumentException($"The options are not {nameof(iOSOptions)}.", nameof(options));
+
+            services.AddAppleServices().AddInstruments().AddWebDriverProxy();
+            services.AddSingleton<Keysight.Gateways.VncConnection>(sp => new iOSVncConnection(sp, iosOptions, iosOptions.ConnectionDisplayName ?? iosOptions.ConnectionName ?? this.ShortName));
         }
 
         /// <inheritdoc/>

@@ -1,6 +1,7 @@
 // Stand-in for iOS devices attached through usbmuxd: serves the muxer socket (list devices, connect to a device
 // port) and plays each device named on the command line: lockdown (port 62078) and the services it starts
-// (installation proxy, AFC staging, developer mode, screen-mirroring switch, process control).
+// (installation proxy, AFC staging, developer mode, screen-mirroring switch, image mounter, process control) and
+// WebDriverAgent on device port 8100, which is the Sauce stand-in's WebDriver hub.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -95,6 +96,11 @@ public sealed class iOSDeviceStandIn : IDisposable
     public void Dispose()
     {
         this.listener.Dispose();
+        foreach (var device in this.Devices)
+        {
+            device.Stop();
+        }
+
         if (this.socketPath is not null)
         {
             File.Delete(this.socketPath);
@@ -224,6 +230,8 @@ public sealed class iOSDeviceStandIn : IDisposable
         ];
 
         private int nextPort = 49152;
+        private SauceStandIn? webDriverAgent;
+        private int webDriverAgentPort;
 
         public int Id { get; } = id;
 
@@ -235,12 +243,13 @@ public sealed class iOSDeviceStandIn : IDisposable
 
         public int SpringBoardRestarts { get; private set; }
 
-        public bool ImageMounted { get; private set; }
+        public bool ImageMounted { get; set; }
 
         /// <summary>Returns the handler of a device port, or null when nothing listens there.</summary>
         public Func<Stream, Task>? Handler(int port) => port switch
         {
             62078 => this.Lockdown,
+            8100 => this.WebDriverAgent,
             _ when this.started.TryRemove(port, out var service) => service switch
             {
                 "com.apple.mobile.installation_proxy" => this.InstallationProxy,
@@ -460,6 +469,28 @@ public sealed class iOSDeviceStandIn : IDisposable
             await WritePlist(stream, new NSDictionary { { "Enabled", true } });
         }
 
+        /// <summary>Stops the WebDriverAgent hub.</summary>
+        internal void Stop() => this.webDriverAgent?.Dispose();
+
+        /// <summary>WebDriverAgent: the Sauce stand-in's WebDriver hub (no credentials, no prefix), started on first use.</summary>
+        private async Task WebDriverAgent(Stream stream)
+        {
+            lock (this.started)
+            {
+                if (this.webDriverAgent is null)
+                {
+                    this.webDriverAgent = new SauceStandIn(anonymous: true);
+                    this.webDriverAgentPort = this.webDriverAgent.Start(0, string.Empty);
+                    this.Log($"WebDriverAgent: the WebDriver hub on 127.0.0.1:{this.webDriverAgentPort}");
+                }
+            }
+
+            using var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, this.webDriverAgentPort);
+            using var hub = client.GetStream();
+            await Task.WhenAny(stream.CopyToAsync(hub), hub.CopyToAsync(stream));
+        }
+
         /// <summary>Image mounter: LookupImage, ReceiveBytes (then the image) and MountImage of a Developer image.</summary>
         private async Task ImageMounter(Stream stream)
         {
@@ -494,12 +525,13 @@ public sealed class iOSDeviceStandIn : IDisposable
         {
             var request = (await ReadPlist(stream))!;
             var bundleId = request["BundleIdentifier"].ToString();
-            if (bundleId == "com.apple.springboard" && request.TryGetValue("KillExisting", out var killExisting) && killExisting is NSNumber kill && kill.ToBool())
+            var restart = request.TryGetValue("KillExisting", out var kill) && ((NSNumber)kill).ToBool();
+            if (bundleId == "com.apple.springboard" && restart)
             {
                 this.SpringBoardRestarts++;
             }
 
-            this.Log($"process control: launched {bundleId} ({request.ToXmlPropertyList().Length} bytes request)");
+            this.Log($"process control: {(restart ? "restarted" : "launched")} {bundleId}");
             await WritePlist(stream, new NSDictionary { { "Pid", 100 + this.SpringBoardRestarts } });
         }
     }
