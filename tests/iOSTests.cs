@@ -131,7 +131,7 @@ public sealed class iOSTests : IDisposable
         Console.SetOut(output);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var run = new iOSDeviceCommands().StartTunnel(this.temp.Store(), stop.Token);
-        while (!output.ToString().Contains('\n'))
+        while (!output.ToString().Contains('\n') && !run.IsCompleted)
         {
             await Task.Delay(50);
         }

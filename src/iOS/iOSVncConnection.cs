@@ -84,7 +84,7 @@ namespace Keysight.Gateways.iOS
             }
             catch (IOException ex)
             {
-                throw new InvalidOperationException($"WebDriverAgent does not answer on port {WebDriverAgentPort} of the device {device.Udid}.", ex);
+                throw new InvalidOperationException($"WebDriverAgent does not answer on port {WebDriverAgentPort} of the device {device.Udid}; install and start it there first.", ex);
             }
 
             _ = connector.Muxer.ForwardAsync(this.listener, device, WebDriverAgentPort, this.forwarding.Token);
