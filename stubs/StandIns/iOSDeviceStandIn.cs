@@ -250,15 +250,17 @@ public sealed class iOSDeviceStandIn : IDisposable
         {
             62078 => this.Lockdown,
             8100 => this.WebDriverAgent,
-            _ when this.started.TryRemove(port, out var service) => service switch
-            {
-                "com.apple.mobile.installation_proxy" => this.InstallationProxy,
-                "com.apple.afc" => this.Afc,
-                "com.apple.amfi.lockdown" => this.DeveloperModeService,
-                "com.apple.screenmirroring.switch" => this.ScreenMirrorSwitch,
-                "com.apple.mobile.mobile_image_mounter" => this.ImageMounter,
-                _ => this.ProcessControl,
-            },
+            _ => this.started.TryRemove(port, out var service) ? this.Service(service) : null,
+        };
+
+        private Func<Stream, Task>? Service(string name) => name switch
+        {
+            "com.apple.mobile.installation_proxy" => this.InstallationProxy,
+            "com.apple.afc" => this.Afc,
+            "com.apple.amfi.lockdown" => this.DeveloperModeService,
+            "com.apple.screenmirroring.switch" => this.ScreenMirrorSwitch,
+            "com.apple.mobile.mobile_image_mounter" => this.ImageMounter,
+            "com.apple.instruments.remoteserver.DVTSecureSocketProxy" => this.ProcessControl,
             _ => null,
         };
 
@@ -304,6 +306,9 @@ public sealed class iOSDeviceStandIn : IDisposable
                             reply.Add("Error", "MissingValue");
                         }
 
+                        break;
+                    case "StartService" when this.Service(request["Service"].ToString()!) is null:
+                        reply.Add("Error", "InvalidService");
                         break;
                     case "StartService":
                         var service = request["Service"].ToString()!;
