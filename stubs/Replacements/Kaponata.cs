@@ -108,6 +108,12 @@ namespace Kaponata.iOS.DependencyInjection
         /// </summary>
         public static IServiceCollection AddAppleServices(this IServiceCollection services)
         {
+            services.AddSingleton(_ => new AppleDevices.MuxerClient());
+            services.AddSingleton<AppleDevices.DeviceConnector>();
+            services.AddSingleton<AppleDevices.InstallationProxy>();
+            services.AddSingleton<AppleDevices.AfcClient>();
+            services.AddSingleton<AppleDevices.DeveloperModeService>();
+            services.AddSingleton<AppleDevices.ImageMounter>();
             return services;
         }
     }

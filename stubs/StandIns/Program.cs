@@ -19,8 +19,9 @@ public static class Program
             case "sauce": return new SauceStandIn().Run(args[1..]);
             case "appium": return new SauceStandIn(anonymous: true).Run(args[1..]);
             case "dai": return new DaiStandIn().Run(args[1..]);
+            case "ios-device": return iOSDeviceStandIn.Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, dai");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, dai, ios-device");
                 return 2;
         }
     }
