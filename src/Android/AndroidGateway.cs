@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.Android
 {
@@ -18,7 +19,9 @@ namespace Keysight.Gateways.Android
         /// <inheritdoc/>
         public override void Configure(HostBuilderContext context, IServiceCollection services, Keysight.Gateways.GatewayConnectionOptions options)
         {
-            throw new NotSupportedException($"The {this.ShortName} gateway cannot reach its device from this machine.");
+            ArgumentNullException.ThrowIfNull(services);
+            var androidOptions = options as AndroidOptions ?? throw new ArgumentException("The options are not Android options.", nameof(options));
+            services.AddSingleton<VncConnection>(sp => new AndroidVncConnection(androidOptions, sp.GetRequiredService<ILogger<AndroidVncConnection>>()));
         }
     }
 }

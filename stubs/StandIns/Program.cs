@@ -17,8 +17,9 @@ public static class Program
             case "runscript":
                 return new RunscriptStandIn().Run(args[1..]);
             case "sauce": return new SauceStandIn().Run(args[1..]);
+            case "adb": return new AdbStandIn().Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, adb");
                 return 2;
         }
     }
