@@ -116,6 +116,20 @@ public static class Cli
         return port;
     }
 
+    /// <summary>Returns the path of a wrapper script in stubs/bin, found above the test assembly.</summary>
+    public static string Stub(string name)
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        {
+            if (File.Exists(System.IO.Path.Combine(dir.FullName, "stubs", "bin", name)))
+            {
+                return System.IO.Path.Combine(dir.FullName, "stubs", "bin", name);
+            }
+        }
+
+        throw new FileNotFoundException($"stubs/bin/{name} was not found above the test assembly.");
+    }
+
     /// <summary>Connects an RFB client, retrying while the port does not listen yet (at most 15 s).</summary>
     public static async Task<RfbClient> ConnectVnc(int port)
     {
