@@ -17,9 +17,8 @@ namespace Keysight.Gateways.Android
         private readonly AndroidOptions options;
         private readonly ILogger<AndroidVncConnection> logger;
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
-        private readonly TaskCompletionSource firstFrame = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         private ScrCpyClient? client;
-        private VncFramebuffer? framebuffer;
+        private H264Decoder? decoder;
         private Task? pump;
         private bool pressed;
 
@@ -40,23 +39,11 @@ namespace Keysight.Gateways.Android
         {
             this.client = new ScrCpyClient(this.options.AdbPath, this.options.Serial, this.options.ScrCpyOptions);
             await this.client.ConnectAsync(cancellationToken).ConfigureAwait(false);
-            this.logger.LogInformation("Streaming {Width}x{Height} from {Device} ({Serial})", this.client.Width, this.client.Height, this.client.DeviceName, this.client.Serial);
+            this.logger.LogInformation("Streaming from {Device} ({Serial})", this.client.DeviceName, this.client.Serial);
 
-            var decoderOptions = this.options.H264DecoderOptions ?? new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace };
-            var decoder = new H264Decoder(decoderOptions);
-            var trace = string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile);
-            this.pump = Task.WhenAll(this.ReadPackets(decoder, trace), this.ReadFrames(decoder)).ContinueWith(
-                t =>
-                {
-                    decoder.Dispose();
-                    var error = t.Exception?.InnerException ?? new EndOfStreamException("The device closed the video stream.");
-                    if (!this.firstFrame.TrySetException(error) && !this.stop.IsCancellationRequested)
-                    {
-                        this.logger.LogWarning("The video of the device ended: {Message}", error.Message);
-                    }
-                },
-                TaskScheduler.Default);
-            await this.firstFrame.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+            this.decoder = new H264Decoder(this.options.H264DecoderOptions ?? new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace });
+            this.pump = this.ReadPackets(this.client, this.decoder, string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile));
+            await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
 
         /// <inheritdoc/>
@@ -68,45 +55,43 @@ namespace Keysight.Gateways.Android
                 await this.client.DisposeAsync().ConfigureAwait(false);
             }
 
-            if (this.pump is not null)
-            {
-                await this.pump.ConfigureAwait(false);
-            }
+            await (this.pump ?? Task.CompletedTask).ConfigureAwait(false);
+            this.decoder?.Dispose();
         }
 
         /// <inheritdoc/>
-        public override VncFramebuffer Capture() => this.framebuffer ?? throw new InvalidOperationException("The Android connection is not connected.");
+        public override VncFramebuffer Capture() => this.decoder?.Frame ?? throw new InvalidOperationException("The Android connection is not connected.");
 
         /// <inheritdoc/>
         public override void HandlePointer(int x, int y, int buttonMask)
         {
-            var frame = this.framebuffer;
+            var frame = this.decoder?.Frame;
             var down = (buttonMask & 1) != 0;
-            if (frame is null || this.client is null || (!down && !this.pressed))
+            if (frame is null || (!down && !this.pressed))
             {
                 return;
             }
 
             var action = down ? (this.pressed ? ScrCpyClient.ActionMove : ScrCpyClient.ActionDown) : ScrCpyClient.ActionUp;
             this.pressed = down;
-            this.Send(() => this.client.InjectTouch(action, Math.Clamp(x, 0, frame.Width - 1), Math.Clamp(y, 0, frame.Height - 1), frame.Width, frame.Height));
+            this.Send(client => client.InjectTouch(action, Math.Clamp(x, 0, frame.Width - 1), Math.Clamp(y, 0, frame.Height - 1), frame.Width, frame.Height));
         }
 
         /// <inheritdoc/>
         public override void HandleKey(bool down, uint keySym)
         {
             var (keycode, meta) = AndroidKeys.FromKeySym(keySym);
-            if (keycode != 0 && this.client is not null)
+            if (keycode != 0)
             {
-                this.Send(() => this.client.InjectKeycode(down ? 0 : 1, keycode, meta));
+                this.Send(client => client.InjectKeycode(down ? 0 : 1, keycode, meta));
             }
         }
 
-        private void Send(Action send)
+        private void Send(Action<ScrCpyClient> send)
         {
             try
             {
-                send();
+                send(this.client ?? throw new InvalidOperationException("The Android connection is not connected."));
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or ObjectDisposedException)
             {
@@ -114,28 +99,28 @@ namespace Keysight.Gateways.Android
             }
         }
 
-        private async Task ReadFrames(H264Decoder decoder)
-        {
-            await foreach (var frame in decoder.ReadFramesAsync(CancellationToken.None).ConfigureAwait(false))
-            {
-                this.framebuffer = frame;
-                this.firstFrame.TrySetResult();
-            }
-        }
-
-        private async Task ReadPackets(H264Decoder decoder, Stream? trace)
+        /// <summary>
+        /// Hands the device's H.264 packets to the decoder and to the trace file, until the device or <see cref="Disconnect"/> ends the stream.
+        /// </summary>
+        private async Task ReadPackets(ScrCpyClient client, H264Decoder decoder, Stream? trace)
         {
             try
             {
-                while (await this.client!.ReadPacketAsync(this.stop.Token).ConfigureAwait(false) is { } packet)
+                while (await client.ReadPacketAsync(this.stop.Token).ConfigureAwait(false) is { } packet)
                 {
-                    await decoder.Input.WriteAsync(packet.Data, this.stop.Token).ConfigureAwait(false);
+                    await decoder.Input.WriteAsync(packet, this.stop.Token).ConfigureAwait(false);
                     await decoder.Input.FlushAsync(this.stop.Token).ConfigureAwait(false);
-                    trace?.Write(packet.Data);
+                    trace?.Write(packet);
                 }
+
+                this.logger.LogWarning("The device closed its video stream.");
             }
-            catch (Exception ex) when (this.stop.IsCancellationRequested && ex is OperationCanceledException or IOException or ObjectDisposedException)
+            catch (Exception ex) when (ex is OperationCanceledException or IOException or ObjectDisposedException)
             {
+                if (!this.stop.IsCancellationRequested)
+                {
+                    this.logger.LogWarning("The video of the device ended: {Message}", ex.Message);
+                }
             }
             finally
             {

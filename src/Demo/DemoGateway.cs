@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.Demo
 {
@@ -28,7 +27,7 @@ namespace Keysight.Gateways.Demo
             ArgumentNullException.ThrowIfNull(services);
             var demoOptions = options as DemoOptions ?? throw new ArgumentException("The options are not demo options.", nameof(options));
             services.AddSingleton(demoOptions);
-            services.AddSingleton<VncConnection>(sp => new DemoVncConnection(demoOptions, sp.GetRequiredService<ILogger<DemoVncConnection>>()));
+            services.AddSingleton<VncConnection>(new DemoVncConnection(demoOptions));
         }
 
         /// <inheritdoc/>

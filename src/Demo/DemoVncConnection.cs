@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Kaponata.Multimedia.FFmpeg;
 using Keysight.Vnc.RemoteViewing;
-using Microsoft.Extensions.Logging;
 
 namespace Keysight.Gateways.Demo
 {
@@ -13,21 +12,17 @@ namespace Keysight.Gateways.Demo
     /// </summary>
     public class DemoVncConnection : VncConnection
     {
-        private static readonly TimeSpan FrameInterval = TimeSpan.FromSeconds(1.0 / 25);
         private readonly DemoOptions options;
-        private readonly ILogger<DemoVncConnection> logger;
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
-        private readonly TaskCompletionSource firstFrame = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        private VncFramebuffer? framebuffer;
-        private Task? player;
+        private H264Decoder? decoder;
+        private Task? feed;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="DemoVncConnection"/> class.
         /// </summary>
-        public DemoVncConnection(DemoOptions options, ILogger<DemoVncConnection> logger)
+        public DemoVncConnection(DemoOptions options)
         {
             this.options = options ?? throw new ArgumentNullException(nameof(options));
-            this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
         /// <inheritdoc/>
@@ -41,7 +36,7 @@ namespace Keysight.Gateways.Demo
             var file = string.IsNullOrEmpty(name) ? "test.trace" : name;
             var besideProgram = Path.Combine(AppContext.BaseDirectory, file);
             return File.Exists(file) ? Path.GetFullPath(file)
-                : !Path.IsPathRooted(file) && File.Exists(besideProgram) ? besideProgram
+                : File.Exists(besideProgram) ? besideProgram
                 : throw new FileNotFoundException($"The trace file '{file}' was found neither in the current directory nor beside the program.", file);
         }
 
@@ -50,75 +45,41 @@ namespace Keysight.Gateways.Demo
         {
             var path = FindTraceFile(this.options.TraceFileName);
             await Task.Delay(TimeSpan.FromSeconds(this.options.ConnectDelay), cancellationToken).ConfigureAwait(false);
-            this.logger.LogInformation("Playing {Path}", path);
-            var decoder = new H264Decoder(new H264DecoderOptions());
-            this.player = Task.WhenAll(this.Feed(path, decoder), this.ReadFrames(decoder)).ContinueWith(
-                t =>
-                {
-                    decoder.Dispose();
-                    var error = t.Exception?.InnerException ?? new InvalidDataException($"The trace file '{path}' holds no frame.");
-                    if (!this.firstFrame.TrySetException(error) && !this.stop.IsCancellationRequested)
-                    {
-                        this.logger.LogWarning("The playback of {Path} ended: {Message}", path, error.Message);
-                    }
-                },
-                TaskScheduler.Default);
-            await this.firstFrame.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+            this.decoder = new H264Decoder(new H264DecoderOptions(), TimeSpan.FromSeconds(1.0 / 15));
+            this.feed = this.Feed(path, this.decoder);
+            await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
 
         /// <inheritdoc/>
         public override async Task Disconnect(CancellationToken cancellationToken)
         {
             this.stop.Cancel();
-            if (this.player is not null)
-            {
-                await this.player.ConfigureAwait(false);
-            }
-
+            await (this.feed ?? Task.CompletedTask).ConfigureAwait(false);
+            this.decoder?.Dispose();
             await Task.Delay(TimeSpan.FromSeconds(this.options.DisconnectDelay), cancellationToken).ConfigureAwait(false);
         }
 
         /// <inheritdoc/>
-        public override VncFramebuffer Capture() => this.framebuffer ?? throw new InvalidOperationException("The demo connection is not connected.");
+        public override VncFramebuffer Capture() => this.decoder?.Frame ?? throw new InvalidOperationException("The demo connection is not connected.");
 
         private async Task Feed(string path, H264Decoder decoder)
         {
             try
             {
-                // A trace starts with its parameter sets and a key frame, so it can follow its own end.
-                while (true)
+                // A trace starts with its parameter sets and a key frame, so it can follow its own end; an empty one ends the stream.
+                for (long length = 1; length > 0;)
                 {
                     using var trace = File.OpenRead(path);
-                    if (trace.Length == 0)
-                    {
-                        return;
-                    }
-
+                    length = trace.Length;
                     await trace.CopyToAsync(decoder.Input, this.stop.Token).ConfigureAwait(false);
                 }
             }
-            catch (Exception ex) when (this.stop.IsCancellationRequested && ex is OperationCanceledException or IOException)
+            catch (Exception ex) when (ex is OperationCanceledException or IOException)
             {
             }
             finally
             {
                 decoder.Input.Dispose();
-            }
-        }
-
-        private async Task ReadFrames(H264Decoder decoder)
-        {
-            try
-            {
-                await foreach (var frame in decoder.ReadFramesAsync(this.stop.Token).ConfigureAwait(false))
-                {
-                    this.framebuffer = frame;
-                    this.firstFrame.TrySetResult();
-                    await Task.Delay(FrameInterval, this.stop.Token).ConfigureAwait(false);
-                }
-            }
-            catch (OperationCanceledException) when (this.stop.IsCancellationRequested)
-            {
             }
         }
     }

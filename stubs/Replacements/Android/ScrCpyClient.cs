@@ -3,7 +3,6 @@
 using System.Buffers.Binary;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,44 +10,22 @@ using System.Text;
 namespace Kaponata.Android.ScrCpy
 {
     /// <summary>
-    /// A scrcpy client over a reverse adb tunnel: one video socket (device name, codec meta, framed H.264 packets) and one control socket.
+    /// A scrcpy client over a reverse adb tunnel: a video socket (device name, codec meta, framed H.264 packets) and a control socket.
     /// </summary>
-    public sealed class ScrCpyClient : IAsyncDisposable
+    public sealed class ScrCpyClient(string? adbPath, string? serial, ScrCpyOptions? options) : IAsyncDisposable
     {
-        /// <summary>
-        /// The scrcpy version whose protocol this client speaks; the server on the device must be the same version.
-        /// </summary>
+        /// <summary>The scrcpy version whose protocol this client speaks; the server on the device must be the same version.</summary>
         public const string Version = "2.4";
 
         /// <summary>The motion event actions of Android.</summary>
         public const int ActionDown = 0, ActionUp = 1, ActionMove = 2;
 
-        private const uint H264CodecId = 0x68323634;
-        private const long GenericFingerPointerId = -2;
-        private const string ServerPath = "/data/local/tmp/scrcpy-server.jar";
-
-        private readonly string adbPath;
-        private readonly string? serial;
-        private readonly ScrCpyOptions options;
-        private readonly object controlLock = new();
-        private readonly byte[] header = new byte[12];
+        private readonly string adb = string.IsNullOrEmpty(adbPath) ? "adb" : adbPath;
+        private readonly ScrCpyOptions options = options ?? new ScrCpyOptions();
         private string? tunnel;
         private Process? server;
         private TcpClient? video;
         private TcpClient? control;
-
-        /// <summary>
-        /// Initializes a new instance of the <see cref="ScrCpyClient"/> class.
-        /// </summary>
-        /// <param name="adbPath">The adb executable, or null for <c>adb</c> on the PATH.</param>
-        /// <param name="serial">The device serial, or null (or empty) for the only device adb lists.</param>
-        /// <param name="options">The options passed to the scrcpy server.</param>
-        public ScrCpyClient(string? adbPath, string? serial, ScrCpyOptions? options)
-        {
-            this.adbPath = string.IsNullOrEmpty(adbPath) ? "adb" : adbPath;
-            this.serial = string.IsNullOrEmpty(serial) ? null : serial;
-            this.options = options ?? new ScrCpyOptions();
-        }
 
         /// <summary>Gets the serial of the device in use, once connected.</summary>
         public string? Serial { get; private set; }
@@ -56,52 +33,40 @@ namespace Kaponata.Android.ScrCpy
         /// <summary>Gets the device name the server sent.</summary>
         public string? DeviceName { get; private set; }
 
-        /// <summary>Gets the width of the video.</summary>
-        public int Width { get; private set; }
-
-        /// <summary>Gets the height of the video.</summary>
-        public int Height { get; private set; }
-
         /// <summary>
-        /// Picks the device, opens the reverse tunnel, starts the server and accepts its video and control sockets.
+        /// Picks the device (the serial given, else the only one adb lists), opens the reverse tunnel, starts the server and
+        /// accepts its video and control sockets.
         /// </summary>
         public async Task ConnectAsync(CancellationToken cancellationToken)
         {
-            var devices = (await this.RunAdbAsync(["devices"], cancellationToken).ConfigureAwait(false))
-                .Split('\n').Skip(1).Select(l => l.Split('\t', StringSplitOptions.TrimEntries)).Where(f => f.Length == 2 && f[1] == "device").Select(f => f[0]).ToList();
-            this.Serial = this.serial is not null
-                ? (devices.Contains(this.serial) ? this.serial : throw new InvalidOperationException($"The Android device '{this.serial}' is not connected (adb lists: {string.Join(", ", devices)})."))
+            var devices = (await this.RunAdbAsync(["devices"], cancellationToken).ConfigureAwait(false)).Split('\n').Skip(1)
+                .Select(l => l.Split('\t', StringSplitOptions.TrimEntries)).Where(f => f is [_, "device"]).Select(f => f[0]).ToList();
+            var list = string.Join(", ", devices);
+            this.Serial = !string.IsNullOrEmpty(serial)
+                ? (devices.Contains(serial) ? serial : throw new InvalidOperationException($"The Android device '{serial}' is not connected (adb lists: {list})."))
                 : devices.Count switch
                 {
                     0 => throw new InvalidOperationException("No Android device is connected: adb lists no device."),
                     1 => devices[0],
-                    _ => throw new InvalidOperationException($"Several Android devices are connected ({string.Join(", ", devices)}); choose one with --serial."),
+                    _ => throw new InvalidOperationException($"Several Android devices are connected ({list}); choose one with --serial."),
                 };
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
             {
-                var scid = (Random.Shared.Next() & 0x7FFFFFFF).ToString("x8", CultureInfo.InvariantCulture);
+                var scid = Random.Shared.Next().ToString("x8");
                 this.tunnel = $"localabstract:scrcpy_{scid}";
                 await this.RunAdbAsync(["-s", this.Serial, "reverse", this.tunnel, $"tcp:{((IPEndPoint)listener.LocalEndpoint).Port}"], cancellationToken).ConfigureAwait(false);
-
-                List<string> arguments =
+                this.server = this.StartAdb(
                 [
-                    "-s", this.Serial, "shell", $"CLASSPATH={ServerPath}", "app_process", "/", "com.genymobile.scrcpy.Server", Version,
+                    "-s", this.Serial, "shell", "CLASSPATH=/data/local/tmp/scrcpy-server.jar", "app_process", "/", "com.genymobile.scrcpy.Server", Version,
                     $"scid={scid}", "log_level=info", "tunnel_forward=false", "audio=false", "control=true", "video_codec=h264",
                     $"max_size={this.options.MaxSize}", $"video_bit_rate={this.options.BitRate}", $"max_fps={this.options.MaxFps}",
-                    $"stay_awake={(this.options.StayAwake ? "true" : "false")}",
-                ];
-                foreach (var (key, value) in new[] { ("video_encoder", this.options.EncoderName), ("video_codec_options", this.options.VideoCodecOptions), ("display_id", this.options.DisplayId?.ToString(CultureInfo.InvariantCulture)) })
-                {
-                    if (!string.IsNullOrEmpty(value))
-                    {
-                        arguments.Add($"{key}={value}");
-                    }
-                }
-
-                this.server = this.StartAdb(arguments);
+                    $"stay_awake={this.options.StayAwake.ToString().ToLowerInvariant()}",
+                    .. new[] { ("video_encoder", this.options.EncoderName), ("video_codec_options", this.options.VideoCodecOptions), ("display_id", this.options.DisplayId?.ToString()) }
+                        .Where(o => !string.IsNullOrEmpty(o.Item2)).Select(o => $"{o.Item1}={o.Item2}"),
+                ]);
 
                 // The server connects the video socket, then the control socket; give up when it exits first or after 30 s.
                 using var accept = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -117,17 +82,14 @@ namespace Kaponata.Android.ScrCpy
                     throw new InvalidOperationException($"The scrcpy server on '{this.Serial}' did not connect{(this.server.HasExited ? $"; it exited with code {this.server.ExitCode}" : " within 30 seconds")}.");
                 }
 
-                var stream = this.video.GetStream();
-                var meta = new byte[64 + 12];
-                await stream.ReadExactlyAsync(meta, cancellationToken).ConfigureAwait(false);
+                // The device name (64 bytes), then the codec id and the video size.
+                var meta = new byte[76];
+                await this.video.GetStream().ReadExactlyAsync(meta, cancellationToken).ConfigureAwait(false);
                 this.DeviceName = Encoding.UTF8.GetString(meta, 0, 64).TrimEnd('\0');
-                if (BinaryPrimitives.ReadUInt32BigEndian(meta.AsSpan(64)) != H264CodecId)
+                if (BinaryPrimitives.ReadUInt32BigEndian(meta.AsSpan(64)) != 0x68323634)
                 {
                     throw new InvalidDataException("The scrcpy server does not send H.264 video.");
                 }
-
-                this.Width = BinaryPrimitives.ReadInt32BigEndian(meta.AsSpan(68));
-                this.Height = BinaryPrimitives.ReadInt32BigEndian(meta.AsSpan(72));
             }
             finally
             {
@@ -136,31 +98,32 @@ namespace Kaponata.Android.ScrCpy
         }
 
         /// <summary>
-        /// Reads the next H.264 packet (Annex-B); returns null when the server closes the video socket.
+        /// Reads the next H.264 packet (Annex-B, config or frame); returns null when the server closes the video socket.
         /// </summary>
-        public async Task<(byte[] Data, bool Config, bool KeyFrame)?> ReadPacketAsync(CancellationToken cancellationToken)
+        public async Task<byte[]?> ReadPacketAsync(CancellationToken cancellationToken)
         {
             var stream = (this.video ?? throw new InvalidOperationException("The client is not connected.")).GetStream();
-            if (await stream.ReadAtLeastAsync(this.header, this.header.Length, false, cancellationToken).ConfigureAwait(false) < this.header.Length)
+            var header = new byte[12];
+            if (await stream.ReadAtLeastAsync(header, header.Length, false, cancellationToken).ConfigureAwait(false) < header.Length)
             {
                 return null;
             }
 
-            var pts = BinaryPrimitives.ReadUInt64BigEndian(this.header);
-            var data = new byte[BinaryPrimitives.ReadInt32BigEndian(this.header.AsSpan(8))];
+            // 8 bytes of PTS and flags, then the packet size.
+            var data = new byte[BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(8))];
             await stream.ReadExactlyAsync(data, cancellationToken).ConfigureAwait(false);
-            return (data, (pts & (1UL << 63)) != 0, (pts & (1UL << 62)) != 0);
+            return data;
         }
 
         /// <summary>
-        /// Injects a touch event (one finger) at (<paramref name="x"/>, <paramref name="y"/>) of a video frame of the given size.
+        /// Injects a touch event of one finger at (<paramref name="x"/>, <paramref name="y"/>) of a video frame of the given size.
         /// </summary>
         public void InjectTouch(int action, int x, int y, int width, int height)
         {
             var message = new byte[32];
             message[0] = 2;
             message[1] = (byte)action;
-            BinaryPrimitives.WriteInt64BigEndian(message.AsSpan(2), GenericFingerPointerId);
+            BinaryPrimitives.WriteInt64BigEndian(message.AsSpan(2), -2); // the generic finger
             BinaryPrimitives.WriteInt32BigEndian(message.AsSpan(10), x);
             BinaryPrimitives.WriteInt32BigEndian(message.AsSpan(14), y);
             BinaryPrimitives.WriteUInt16BigEndian(message.AsSpan(18), (ushort)width);
@@ -188,59 +151,45 @@ namespace Kaponata.Android.ScrCpy
         {
             this.video?.Dispose();
             this.control?.Dispose();
-            if (this.server is not null)
+            try
             {
-                try
+                this.server?.Kill(true);
+                if (this.tunnel is not null)
                 {
-                    this.server.Kill(true);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-
-                this.server.Dispose();
-            }
-
-            if (this.tunnel is not null && this.Serial is not null)
-            {
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                try
-                {
-                    await this.RunAdbAsync(["-s", this.Serial, "reverse", "--remove", this.tunnel], timeout.Token).ConfigureAwait(false);
-                }
-                catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException)
-                {
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    await this.RunAdbAsync(["-s", this.Serial!, "reverse", "--remove", this.tunnel], timeout.Token).ConfigureAwait(false);
                 }
             }
+            catch (Exception ex) when (ex is InvalidOperationException or OperationCanceledException)
+            {
+            }
+
+            this.server?.Dispose();
         }
 
         private void SendControl(byte[] message)
         {
-            lock (this.controlLock)
+            var stream = (this.control ?? throw new InvalidOperationException("The client is not connected.")).GetStream();
+            lock (stream)
             {
-                (this.control ?? throw new InvalidOperationException("The client is not connected.")).GetStream().Write(message);
+                stream.Write(message);
             }
         }
 
-        private Process StartAdb(IEnumerable<string> arguments)
+        private Process StartAdb(string[] arguments)
         {
-            var startInfo = new ProcessStartInfo(this.adbPath) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (var argument in arguments)
-            {
-                startInfo.ArgumentList.Add(argument);
-            }
-
+            var startInfo = new ProcessStartInfo(this.adb, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
             try
             {
                 return Process.Start(startInfo)!;
             }
             catch (Win32Exception ex)
             {
-                throw new InvalidOperationException($"Could not start adb ('{this.adbPath}'): {ex.Message}", ex);
+                throw new InvalidOperationException($"Could not start adb ('{this.adb}'): {ex.Message}", ex);
             }
         }
 
-        private async Task<string> RunAdbAsync(IEnumerable<string> arguments, CancellationToken cancellationToken)
+        private async Task<string> RunAdbAsync(string[] arguments, CancellationToken cancellationToken)
         {
             using var process = this.StartAdb(arguments);
             var error = process.StandardError.ReadToEndAsync(cancellationToken);
