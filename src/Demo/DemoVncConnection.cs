@@ -45,7 +45,7 @@ namespace Keysight.Gateways.Demo
         {
             var path = FindTraceFile(this.options.TraceFileName);
             await Task.Delay(TimeSpan.FromSeconds(this.options.ConnectDelay), cancellationToken).ConfigureAwait(false);
-            this.decoder = new H264Decoder(new H264DecoderOptions(), TimeSpan.FromSeconds(1.0 / 15));
+            this.decoder = new H264Decoder(new H264DecoderOptions(), TimeSpan.FromSeconds(0.1));
             this.feed = this.Feed(path, this.decoder);
             await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
