@@ -90,7 +90,7 @@ public sealed class AdbStandIn
             (width, height) = (((ScreenWidth * maxSize / ScreenHeight) + 4) & ~7, maxSize & ~7);
         }
 
-        int fps = int.Parse(options.GetValueOrDefault("max_fps", "0")) is > 0 and < 15 and var f ? f : 15;
+        int fps = int.Parse(options.GetValueOrDefault("max_fps", "0")) is > 0 and < 10 and var f ? f : 10;
         using var video = new TcpClient("127.0.0.1", int.Parse(port));
         using var control = new TcpClient("127.0.0.1", int.Parse(port));
         new Thread(() => LogControl(control.GetStream(), log, width, height)) { IsBackground = true }.Start();
