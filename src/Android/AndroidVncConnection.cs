@@ -39,7 +39,7 @@ namespace Keysight.Gateways.Android
         {
             this.client = new ScrCpyClient(this.options.AdbPath, this.options.Serial, this.options.ScrCpyOptions);
             await this.client.ConnectAsync(cancellationToken).ConfigureAwait(false);
-            this.logger.LogInformation("Streaming from {Device} ({Serial})", this.client.DeviceName, this.client.Serial);
+            this.logger.LogInformation("Streaming the screen of {Serial}", this.client.Serial);
 
             this.decoder = new H264Decoder(this.options.H264DecoderOptions ?? new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace });
             this.pump = this.ReadPackets(this.client, this.decoder, string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile));

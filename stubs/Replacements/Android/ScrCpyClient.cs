@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 namespace Kaponata.Android.ScrCpy
 {
@@ -30,9 +29,6 @@ namespace Kaponata.Android.ScrCpy
         /// <summary>Gets the serial of the device in use, once connected.</summary>
         public string? Serial { get; private set; }
 
-        /// <summary>Gets the device name the server sent.</summary>
-        public string? DeviceName { get; private set; }
-
         /// <summary>
         /// Picks the device (the serial given, else the only one adb lists), opens the reverse tunnel, starts the server and
         /// accepts its video and control sockets.
@@ -41,15 +37,12 @@ namespace Kaponata.Android.ScrCpy
         {
             var devices = (await this.RunAdbAsync(["devices"], cancellationToken).ConfigureAwait(false)).Split('\n').Skip(1)
                 .Select(l => l.Split('\t', StringSplitOptions.TrimEntries)).Where(f => f is [_, "device"]).Select(f => f[0]).ToList();
-            var list = string.Join(", ", devices);
-            this.Serial = !string.IsNullOrEmpty(serial)
-                ? (devices.Contains(serial) ? serial : throw new InvalidOperationException($"The Android device '{serial}' is not connected (adb lists: {list})."))
-                : devices.Count switch
-                {
-                    0 => throw new InvalidOperationException("No Android device is connected: adb lists no device."),
-                    1 => devices[0],
-                    _ => throw new InvalidOperationException($"Several Android devices are connected ({list}); choose one with --serial."),
-                };
+            this.Serial = !string.IsNullOrEmpty(serial) ? serial : devices.Count switch
+            {
+                0 => throw new InvalidOperationException("No Android device is connected: adb lists no device."),
+                1 => devices[0],
+                _ => throw new InvalidOperationException($"Several Android devices are connected ({string.Join(", ", devices)}); choose one with --serial."),
+            };
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -85,7 +78,6 @@ namespace Kaponata.Android.ScrCpy
                 // The device name (64 bytes), then the codec id and the video size.
                 var meta = new byte[76];
                 await this.video.GetStream().ReadExactlyAsync(meta, cancellationToken).ConfigureAwait(false);
-                this.DeviceName = Encoding.UTF8.GetString(meta, 0, 64).TrimEnd('\0');
                 if (BinaryPrimitives.ReadUInt32BigEndian(meta.AsSpan(64)) != 0x68323634)
                 {
                     throw new InvalidDataException("The scrcpy server does not send H.264 video.");

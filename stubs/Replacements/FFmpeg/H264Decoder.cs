@@ -25,19 +25,12 @@ namespace Kaponata.Multimedia.FFmpeg
         public H264Decoder(H264DecoderOptions? options, TimeSpan frameInterval = default)
         {
             this.frameInterval = frameInterval;
-            var startInfo = new ProcessStartInfo("ffmpeg") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-
             // A tiny probe size lets the first frame out as soon as its data arrives; one thread avoids frame-threading delay.
-            foreach (var argument in new[]
-            {
-                "-hide_banner", "-loglevel", "error", "-probesize", "32", "-f", "h264", "-i", "pipe:0", "-threads", "1",
-                "-vf", $"scale=in_color_matrix={(options?.DetectColorSpace == true ? "auto" : "bt601")}", "-fps_mode", "passthrough",
-                "-pix_fmt", "bgra", "-f", "image2pipe", "-c:v", "bmp", "pipe:1",
-            })
-            {
-                startInfo.ArgumentList.Add(argument);
-            }
-
+            var startInfo = new ProcessStartInfo(
+                "ffmpeg",
+                ["-loglevel", "error", "-probesize", "32", "-f", "h264", "-i", "pipe:0", "-threads", "1", "-vf", $"scale=in_color_matrix={(options?.DetectColorSpace == true ? "auto" : "bt601")}",
+                 "-fps_mode", "passthrough", "-pix_fmt", "bgra", "-f", "image2pipe", "-c:v", "bmp", "pipe:1"])
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             try
             {
                 this.process = Process.Start(startInfo)!;
