@@ -29,9 +29,12 @@ public sealed class AndroidTests : IDisposable
         this.temp.Dispose();
     }
 
-    /// <summary>The device's 720x1280 screen comes as 448x800 video with --maxSize 800; the raw H.264 goes to the trace file.</summary>
+    /// <summary>
+    /// The device's 720x1280 screen comes as 448x800 video with --maxSize 800; a tap reaches the device as touch down and
+    /// up in its own coordinates; the raw H.264 goes to the trace file.
+    /// </summary>
     [Fact]
-    public async Task AndroidServesTheDeviceScreenAndWritesTheTrace()
+    public async Task AndroidServesTheScreenTakesATapAndWritesTheTrace()
     {
         var trace = this.temp.Path("a.trace");
         await this.AddAndroid("--videoTraceFile", trace);
@@ -40,29 +43,18 @@ public sealed class AndroidTests : IDisposable
         {
             Assert.Equal((448, 800), (client.Width, client.Height));
             AssertRed(client, 84, 40);
-        });
-
-        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, File.ReadAllBytes(trace)[..5]);
-        Assert.Contains("max_size=800 video_bit_rate=8000000 max_fps=5 stay_awake=false", File.ReadAllText(this.ControlLog));
-    }
-
-    [Fact]
-    public async Task ATapArrivesAtTheDeviceAsTouchDownAndUpAtDeviceCoordinates()
-    {
-        await this.AddAndroid();
-
-        await this.Serve("a", client =>
-        {
             var stream = (Stream)typeof(RfbClient).GetField("stream", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!;
             stream.Write([5, 1, 0, 112, 0, 200, 5, 0, 0, 112, 0, 200]);
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!File.ReadAllText(this.ControlLog).Contains("touch up") && DateTime.UtcNow < deadline)
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); !File.ReadAllText(this.ControlLog).Contains("touch up") && DateTime.UtcNow < deadline;)
             {
                 Thread.Sleep(100);
             }
         });
 
-        Assert.EndsWith("touch down 180,320\ntouch up 180,320\n", File.ReadAllText(this.ControlLog));
+        Assert.Equal(new byte[] { 0, 0, 0, 1, 0x67 }, File.ReadAllBytes(trace)[..5]);
+        var log = File.ReadAllText(this.ControlLog);
+        Assert.Contains("max_size=800 video_bit_rate=8000000 max_fps=5 stay_awake=false", log);
+        Assert.EndsWith("touch down 180,320\ntouch up 180,320\n", log);
     }
 
     [Theory]
