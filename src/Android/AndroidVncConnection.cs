@@ -41,7 +41,7 @@ namespace Keysight.Gateways.Android
             await this.client.ConnectAsync(cancellationToken).ConfigureAwait(false);
             this.logger.LogInformation("Streaming the screen of {Serial}", this.client.Serial);
 
-            this.decoder = new H264Decoder(this.options.H264DecoderOptions ?? new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace });
+            this.decoder = new H264Decoder(new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace || this.options.H264DecoderOptions?.DetectColorSpace == true });
             this.pump = this.ReadPackets(this.client, this.decoder, string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile));
             await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
         }
