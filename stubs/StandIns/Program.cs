@@ -20,8 +20,9 @@ public static class Program
             case "appium": return new SauceStandIn(anonymous: true).Run(args[1..]);
             case "dai": return new DaiStandIn().Run(args[1..]);
             case "ios-device": return iOSDeviceStandIn.Run(args[1..]);
+            case "adb": return new AdbStandIn().Run(args[1..]);
             default:
-                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, dai, ios-device");
+                Console.Error.WriteLine($"Unknown stand-in '{verb}'. Usage: StandIns <verb> [args...]; verbs: runscript, sauce, appium, dai, ios-device, adb");
                 return 2;
         }
     }
