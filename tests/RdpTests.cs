@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using Keysight.Gateways.Rdp;
 using Xunit;
 
@@ -66,18 +65,8 @@ public sealed class ShadowServers : IDisposable
     {
         var port = Cli.FreePort();
         this.Start($"exec freerdp-shadow-cli /port:{port} /bind-address:127.0.0.1 {arguments} >{this.temp.Path($"shadow-{port}.log")} 2>&1", this.Display);
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", port);
-                return port;
-            }
-            catch (SocketException) when (i < 100)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        Cli.WaitForPort(port).GetAwaiter().GetResult();
+        return port;
     }
 
     private void Start(string command, string? display)
@@ -206,8 +195,11 @@ public sealed class Pcscd : IDisposable
             }
             catch (InvalidOperationException) when (i < 99)
             {
-                this.process ??= Process.Start(new ProcessStartInfo("pcscd", "--foreground") { RedirectStandardOutput = true });
-                this.process?.BeginOutputReadLine();
+                if (this.process is null)
+                {
+                    this.process = Process.Start(new ProcessStartInfo("pcscd", "--foreground") { RedirectStandardOutput = true });
+                    this.process?.BeginOutputReadLine();
+                }
             }
 
             Thread.Sleep(100);

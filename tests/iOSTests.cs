@@ -167,6 +167,7 @@ public sealed class iOSTests : IDisposable
         using (var client = await Cli.ConnectVnc(vncPort))
         {
             using var http = new HttpClient();
+            await Cli.WaitForPort(webDriverPort);
             var session = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{webDriverPort}/wd/hub/session"))!["value"]!;
             Assert.Equal(("i", 320, 240), (client.Name, client.Width, client.Height));
             Assert.Equal(100, (int)session["capabilities"]!["appium:mjpegServerScreenshotQuality"]!);

@@ -38,12 +38,21 @@ namespace Keysight.Gateways.Android
         public override async Task Connect(CancellationToken cancellationToken)
         {
             this.client = new ScrCpyClient(this.options.AdbPath, this.options.Serial, this.options.ScrCpyOptions);
-            await this.client.ConnectAsync(cancellationToken).ConfigureAwait(false);
-            this.logger.LogInformation("Streaming the screen of {Serial}", this.client.Serial);
+            try
+            {
+                await this.client.ConnectAsync(cancellationToken).ConfigureAwait(false);
+                this.logger.LogInformation("Streaming the screen of {Serial}", this.client.Serial);
 
-            this.decoder = new H264Decoder(new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace || this.options.H264DecoderOptions?.DetectColorSpace == true });
-            this.pump = this.ReadPackets(this.client, this.decoder, string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile));
-            await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
+                this.decoder = new H264Decoder(new H264DecoderOptions { DetectColorSpace = this.options.DetectColorSpace || this.options.H264DecoderOptions?.DetectColorSpace == true });
+                this.pump = this.ReadPackets(this.client, this.decoder, string.IsNullOrEmpty(this.options.VideoTraceFile) ? null : File.Create(this.options.VideoTraceFile));
+                await this.decoder.FirstFrame.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // The server, its tunnel and the decoder stop here: the host does not disconnect a failed start.
+                await this.Disconnect(CancellationToken.None).ConfigureAwait(false);
+                throw ex is TimeoutException ? new TimeoutException($"No video frame came from '{this.client.Serial}' within 30 seconds.") : ex;
+            }
         }
 
         /// <inheritdoc/>

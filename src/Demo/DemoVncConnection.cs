@@ -47,7 +47,7 @@ namespace Keysight.Gateways.Demo
             await Task.Delay(TimeSpan.FromSeconds(this.options.ConnectDelay), cancellationToken).ConfigureAwait(false);
             this.decoder = new H264Decoder(new H264DecoderOptions(), TimeSpan.FromSeconds(0.1));
             this.feed = this.Feed(path, this.decoder);
-            await this.decoder.FirstFrame.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await this.decoder.FirstFrame.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken).ConfigureAwait(false);
         }
 
         /// <inheritdoc/>

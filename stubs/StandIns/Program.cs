@@ -1,4 +1,5 @@
-// Stand-in host programs; the "runscript" verb is a stand-in for the test tool's runscript.
+// Stand-in host programs, one verb each: runscript (the test tool's runscript), sauce and appium (the Sauce Labs hosts and an
+// Appium server), dai (a DAI server and its token authority), ios-device (iOS devices behind usbmuxd) and adb (adb with a device).
 namespace StandIns;
 
 /// <summary>
