@@ -122,13 +122,7 @@ public sealed class iOSDeviceStandIn : IDisposable
         return (NSDictionary)PropertyListParser.Parse(body);
     }
 
-    internal static async Task WritePlist(Stream stream, NSDictionary message)
-    {
-        var body = Encoding.UTF8.GetBytes(message.ToXmlPropertyList());
-        var header = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(header, body.Length);
-        await stream.WriteAsync(header.Concat(body).ToArray());
-    }
+    internal static Task WritePlist(Stream stream, NSDictionary message) => AppleDevices.PlistMessage.WriteAsync(stream, message, CancellationToken.None);
 
     private async Task AcceptLoop()
     {
