@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using Keysight.Gateways.iOS;
 using StandIns;
@@ -130,25 +129,28 @@ public sealed class iOSTests : IDisposable
         var console = Console.Out;
         Console.SetOut(output);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var run = new iOSDeviceCommands().StartTunnel(this.temp.Store(), stop.Token);
-        while (!output.ToString().Contains('\n') && !run.IsCompleted)
+        Task run;
+        try
         {
-            await Task.Delay(50);
+            run = new iOSDeviceCommands().StartTunnel(this.temp.Store(), stop.Token);
+            while (!output.ToString().Contains('\n') && !run.IsCompleted)
+            {
+                await Task.Delay(50);
+            }
+        }
+        finally
+        {
+            Console.SetOut(console);
         }
 
-        Console.SetOut(console);
         var tunnel = JsonNode.Parse(output.ToString().Split('\n').First(l => l.StartsWith("[{")))![0]!;
         using var client = new TcpClient("127.0.0.1", (int)tunnel["Port"]!);
-        var stream = client.GetStream();
-        var request = Encoding.UTF8.GetBytes("<plist version=\"1.0\"><dict><key>Request</key><string>QueryType</string></dict></plist>");
-        await stream.WriteAsync(new byte[] { 0, 0, 0, (byte)request.Length }.Concat(request).ToArray());
-        var reply = new byte[4096];
-        var read = await stream.ReadAsync(reply);
+        var type = await new AppleDevices.LockdownClient(client.GetStream()).QueryTypeAsync(stop.Token);
         stop.Cancel();
         await run;
 
         Assert.Equal(("i", U2), ((string?)tunnel["Connection"], (string?)tunnel["Udid"]));
-        Assert.Contains("<string>com.apple.mobile.lockdown</string>", Encoding.UTF8.GetString(reply, 0, read));
+        Assert.Equal("com.apple.mobile.lockdown", type);
     }
 
     /// <summary>
