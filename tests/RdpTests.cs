@@ -103,10 +103,15 @@ public sealed class RdpTests : IClassFixture<ShadowServers>, IDisposable
         this.temp.Dispose();
     }
 
-    [Fact]
-    public async Task RdpServesTheRemoteScreen()
+    /// <summary>
+    /// FreeRDP 2 serves rdpVersion 3 connections as well.
+    /// </summary>
+    [Theory]
+    [InlineData("2")]
+    [InlineData("3")]
+    public async Task RdpServesTheRemoteScreen(string version)
     {
-        await this.Add("add", "rdp", "--name", "r", "--serverHostname", "127.0.0.1", "--serverPort", $"{this.servers.OpenPort}", "--username", "u", "--password", "p", "--domain", "d", "--resolution", "640x480");
+        await this.Add("add", "rdp", "--name", "r", "--serverHostname", "127.0.0.1", "--serverPort", $"{this.servers.OpenPort}", "--username", "u", "--password", "p", "--domain", "d", "--resolution", "640x480", "--rdpVersion", version);
 
         await this.AssertServesTheScreen("r");
     }
@@ -121,10 +126,9 @@ public sealed class RdpTests : IClassFixture<ShadowServers>, IDisposable
     }
 
     /// <summary>
-    /// A start fails with a reason: FreeRDP 3 is asked for, or the server refuses the password.
+    /// A start fails with a reason: the server refuses the password.
     /// </summary>
     [Theory]
-    [InlineData("3", "secret", "only FreeRDP 2 is available")]
     [InlineData("2", "wrong", "FreeRDP could not connect to 127.0.0.1")]
     public async Task StartFailsWithTheReason(string version, string password, string message)
     {

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Keysight.Gateways.iOS;
@@ -154,15 +155,27 @@ public sealed class iOSTests : IDisposable
     }
 
     /// <summary>
-    /// "vnc" mounts the missing developer disk image, restarts SpringBoard as asked and serves the WebDriverAgent session.
+    /// "vnc" mounts the missing developer disk image, from a folder or a repository URL, restarts SpringBoard as asked
+    /// and serves the WebDriverAgent session.
     /// </summary>
-    [Fact]
-    public async Task VncServesTheWebDriverAgentSession()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task VncServesTheWebDriverAgentSession(bool fromUrl)
     {
         Directory.CreateDirectory(this.temp.Path("ddi/17.4"));
         File.WriteAllBytes(this.temp.Path("ddi/17.4/DeveloperDiskImage.dmg"), new byte[64]);
         File.WriteAllBytes(this.temp.Path("ddi/17.4/DeveloperDiskImage.dmg.signature"), new byte[8]);
-        await Cli.Run("add", "ios", "--name", "i", "--udid", U1, "--developerDiskLocation", this.temp.Path("ddi"), "--restartSpringboard", "--settings", this.temp.Settings);
+        using var repository = new HttpListener();
+        var location = fromUrl ? $"http://127.0.0.1:{Cli.FreePort()}/ddi" : this.temp.Path("ddi");
+        if (fromUrl)
+        {
+            repository.Prefixes.Add(location + "/");
+            repository.Start();
+            _ = this.ServeFiles(repository);
+        }
+
+        await Cli.Run("add", "ios", "--name", "i", "--udid", U1, "--developerDiskLocation", location, "--restartSpringboard", "--settings", this.temp.Settings);
         var (vncPort, webDriverPort) = (Cli.FreePort(), Cli.FreePort());
 
         var run = Cli.Run("vnc", "i", "--vncPort", $"{vncPort}", "--webDriverPort", $"{webDriverPort}", "--singleConnection", "--settings", this.temp.Settings);
@@ -192,6 +205,33 @@ public sealed class iOSTests : IDisposable
 
         Assert.True(code == 0, error);
         Assert.Equal(0, this.devices.Devices[1].SpringBoardRestarts);
+    }
+
+    /// <summary>Answers each request with the file at its path under the temporary folder, or 404.</summary>
+    private async Task ServeFiles(HttpListener listener)
+    {
+        while (listener.IsListening)
+        {
+            try
+            {
+                var context = await listener.GetContextAsync();
+                var file = this.temp.Path(context.Request.Url!.AbsolutePath.TrimStart('/'));
+                if (File.Exists(file))
+                {
+                    await context.Response.OutputStream.WriteAsync(File.ReadAllBytes(file));
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+
+                context.Response.Close();
+            }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException)
+            {
+                return;
+            }
+        }
     }
 
     private static JsonNode Last(string output) => JsonNode.Parse(output.Trim().Split('\n')[^1])!;

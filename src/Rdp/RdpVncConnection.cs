@@ -130,13 +130,6 @@ namespace Keysight.Gateways.Rdp
         /// <inheritdoc/>
         public override async Task Connect(CancellationToken cancellationToken)
         {
-            // The smartcard binder records rdpVersion 3 for every smartcard connection (no option chooses it);
-            // FreeRDP 2 does smartcard logon as well, so only a plain connection that asks for 3 fails.
-            if (this.options.RdpVersion == 3 && !this.options.SmartcardLogon)
-            {
-                throw new NotSupportedException("The connection asks for FreeRDP 3 (rdpVersion 3), but only FreeRDP 2 is available on this system (Debian 12 does not provide FreeRDP 3). Use rdpVersion 2.");
-            }
-
             this.Size();
             if (this.options.SmartcardLogon && !string.IsNullOrEmpty(this.options.ReaderName))
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -109,7 +110,7 @@ namespace Keysight.Gateways.iOS
 
         /// <summary>
         /// Mounts DeveloperDiskImage.dmg (and its .signature) from the version folder (such as 17.4) of the
-        /// developer disk location, else from the location itself.
+        /// developer disk location, else from the location itself; the location is a folder or the root URL of a repository.
         /// </summary>
         private async Task MountDeveloperImage(DeviceConnector connector, ImageMounter mounter, MuxerDevice device, CancellationToken cancellationToken)
         {
@@ -127,12 +128,42 @@ namespace Keysight.Gateways.iOS
                 version = string.Join('.', (await lockdown.GetValueAsync(null, "ProductVersion", cancellationToken).ConfigureAwait(false))?.ToString()?.Split('.').Take(2) ?? []);
             }
 
-            var image = new[] { Path.Combine(folder, version, "DeveloperDiskImage.dmg"), Path.Combine(folder, "DeveloperDiskImage.dmg") }.FirstOrDefault(File.Exists)
-                ?? throw new FileNotFoundException($"The device {device.Udid} (iOS {version}) has no developer disk image mounted, and {folder} holds no {version}/DeveloperDiskImage.dmg or DeveloperDiskImage.dmg.");
-            var imageBytes = await File.ReadAllBytesAsync(image, cancellationToken).ConfigureAwait(false);
-            var signature = await File.ReadAllBytesAsync(image + ".signature", cancellationToken).ConfigureAwait(false);
+            string image;
+            byte[] imageBytes, signature;
+            if (Uri.TryCreate(folder, UriKind.Absolute, out var root) && (root.Scheme == Uri.UriSchemeHttp || root.Scheme == Uri.UriSchemeHttps))
+            {
+                (image, imageBytes, signature) = await this.FetchDeveloperImage(folder.TrimEnd('/'), version, device, cancellationToken).ConfigureAwait(false);
+            }
+            else
+            {
+                image = new[] { Path.Combine(folder, version, "DeveloperDiskImage.dmg"), Path.Combine(folder, "DeveloperDiskImage.dmg") }.FirstOrDefault(File.Exists)
+                    ?? throw new FileNotFoundException($"The device {device.Udid} (iOS {version}) has no developer disk image mounted, and {folder} holds no {version}/DeveloperDiskImage.dmg or DeveloperDiskImage.dmg.");
+                imageBytes = await File.ReadAllBytesAsync(image, cancellationToken).ConfigureAwait(false);
+                signature = await File.ReadAllBytesAsync(image + ".signature", cancellationToken).ConfigureAwait(false);
+            }
+
             await mounter.MountDeveloperImageAsync(device, imageBytes, signature, cancellationToken).ConfigureAwait(false);
             logger.LogInformation("Mounted {Image} on the device {Udid}", image, device.Udid);
+        }
+
+        /// <summary>
+        /// Fetches DeveloperDiskImage.dmg and its .signature from the version folder of a repository URL, else from its root.
+        /// </summary>
+        private async Task<(string Image, byte[] ImageBytes, byte[] Signature)> FetchDeveloperImage(string root, string version, MuxerDevice device, CancellationToken cancellationToken)
+        {
+            var urls = new[] { $"{root}/{version}/DeveloperDiskImage.dmg", $"{root}/DeveloperDiskImage.dmg" };
+            var http = this.services.GetRequiredService<IHttpClientFactory>().CreateClient();
+            foreach (var url in urls)
+            {
+                using var response = await http.GetAsync(url, cancellationToken).ConfigureAwait(false);
+                if (response.IsSuccessStatusCode)
+                {
+                    var imageBytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+                    return (url, imageBytes, await http.GetByteArrayAsync(url + ".signature", cancellationToken).ConfigureAwait(false));
+                }
+            }
+
+            throw new FileNotFoundException($"The device {device.Udid} (iOS {version}) has no developer disk image mounted, and neither {urls[0]} nor {urls[1]} could be fetched.");
         }
     }
 }

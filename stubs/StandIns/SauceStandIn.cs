@@ -42,7 +42,7 @@ public sealed class SauceStandIn(bool anonymous = false) : IDisposable
     /// </summary>
     public int Run(string[] args)
     {
-        int port = 4444;
+        int port = anonymous ? 4723 : 4444;
         var prefix = anonymous ? string.Empty : "/wd/hub";
         string? user = null, apiKey = null;
         try
