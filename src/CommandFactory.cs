@@ -23,12 +23,12 @@ using SauceLabs.Devices;
 public class CommandFactory
 {
     /// <summary>
-    /// Two options share the alias "--subsampling" and differ only in their default: Chrominance422
+    /// Two options share the alias "--subsampling" and differ only in their default: Chrominance420
     /// here, Chrominance444 in the next one. Each add command attaches one of them, so a connection
     /// type's default subsampling depends on which field it uses. One instance is added to several
     /// sibling commands; this works because only one of those commands is parsed per invocation.
     /// </summary>
-    private readonly Option<TJSubsamplingOption> subsampling420Option = new("--subsampling", () => TJSubsamplingOption.Chrominance422, "Set the Jpeg parameter chrominance subsampling.")
+    private readonly Option<TJSubsamplingOption> subsampling420Option = new("--subsampling", () => TJSubsamplingOption.Chrominance420, "Set the Jpeg parameter chrominance subsampling.")
     {
         IsRequired = false,
         Arity = ArgumentArity.ZeroOrOne,
@@ -50,10 +50,10 @@ public class CommandFactory
     private GatewayOperations gatewayOperations;
     private readonly Option<ConsoleWriteStyle> consoleWriteStyleOption = new("--style", () => ConsoleWriteStyle.Json, "The console formatting") { IsRequired = false, Arity = ArgumentArity.ZeroOrOne };
     /// <summary>
-    /// Group 1 is one or more leading digits and group 2 is zero or more trailing digits, anchored
+    /// Group 1 is one or more leading digits and group 2 is one or more trailing digits, anchored
     /// at both ends with a literal x between them.
     /// </summary>
-    private const string ResolutionPattern = @"(^[0-9]+)x([0-9]*$)";
+    private const string ResolutionPattern = @"(^[0-9]+)x([0-9]+$)";
 
     /// <summary>
     /// This convenience overload supplies an EggplantEnvironment built with a null logger, so that
@@ -1972,8 +1972,8 @@ public class CommandFactory
         scale.SetDefaultValue(100);
         command.AddOption(scale);
 
-        // A non-null value must match ResolutionPattern, for example "1920x1080". Only the width
-        // digits are required, so "1920x" also matches. The check is case-insensitive, so
+        // A non-null value must match ResolutionPattern, for example "1920x1080"; "1920x" does
+        // not match. The check is case-insensitive, so
         // "1920X1080" passes. An omitted resolution is null and skips the check. Any exception
         // thrown while reading the value is reported as an invalid resolution.
         resolution.AddValidator((commandResult) =>

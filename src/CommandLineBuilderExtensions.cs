@@ -115,7 +115,7 @@ namespace Keysight.Gateways
             _ = builder ?? throw new ArgumentNullException(nameof(builder));
             // If a "--version" option is already registered, the builder is returned unchanged so
             // that a second option and a second middleware are never added.
-            if (builder.Command.Options.Any(o => o.Name == "--version"))
+            if (builder.Command.Options.Any(o => o.HasAlias("--version")))
             {
                 return builder;
             }

@@ -126,8 +126,8 @@ public class SauceLabsCommands
             MessageType = EpgwMessageType.Info,
         });
 
-        // A failed geolocation call is reported as an error but not rethrown, so the Ready message
-        // below is still written afterwards.
+        // A failed geolocation call is reported as an error but not rethrown, and the Ready message
+        // below is then not written.
         try
         {
             await sauceOnDemandClient.SetGeolocation(sauceOnDemandClient.SessionId, geoLocation, cancellationToken);
@@ -140,6 +140,7 @@ public class SauceLabsCommands
                 Message = $"Setting sauce device location failed: " + e.Message,
                 MessageType = EpgwMessageType.Info,
             });
+            return;
         }
 
         consoleWriter.Write(new EpgwProgressMessage()

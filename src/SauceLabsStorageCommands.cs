@@ -189,7 +189,7 @@ public class SauceLabsStorageCommands
             // A missing file is reported as an error message instead of an exception.
             if (File.Exists(path.FullName))
             {
-                using FileStream fileStream = File.Open(path.ToString(), FileMode.Open);
+                using FileStream fileStream = File.Open(path.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read);
                 // The file is sent as a multipart form with its file name in "name" and its
                 // contents in "payload"; the stream stays open until the upload has finished.
                 MultipartFormDataContent form = new MultipartFormDataContent();

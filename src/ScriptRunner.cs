@@ -33,6 +33,10 @@ public class ScriptRunner
     /// last one.
     /// </summary>
     private int logLength;
+    /// <summary>
+    /// Lets one refresh of the log run at a time.
+    /// </summary>
+    private readonly object logLock = new();
 
     /// <summary>
     /// Gets or sets a delegate that can be used to start the runscript process. By default, this
@@ -105,7 +109,7 @@ public class ScriptRunner
 
         if (!this.fileSystem.File.Exists(script))
         {
-            this.console.MarkupLine("[red]Could not open script '" + script + "'[/]");
+            this.console.MarkupLine("[red]Could not open script '" + Markup.Escape(script) + "'[/]");
             return -1;
         }
 
@@ -170,12 +174,19 @@ public class ScriptRunner
         var standardOutputTask = this.ReadProcessOutput(process!.StandardOutput);
         var standardErrorTask = this.ReadProcessOutput(process!.StandardError);
 
-        await Task.WhenAll(
-            standardOutputTask,
-            standardErrorTask,
-            process!.WaitForExitAsync(cancellationToken));
-
-        watcher.Dispose();
+        // A cancelled run kills the runscript, so that its output ends and the wait below returns.
+        using var killOnCancel = cancellationToken.Register(() => process.Kill(true));
+        try
+        {
+            await Task.WhenAll(
+                standardOutputTask,
+                standardErrorTask,
+                process!.WaitForExitAsync(cancellationToken));
+        }
+        finally
+        {
+            watcher.Dispose();
+        }
 
         this.logger.LogInformation($"The runscript process exited with exit code {process!.ExitCode}");
 
@@ -273,7 +284,7 @@ public class ScriptRunner
 
     /// <summary>
     /// Watcher events arrive on a separate thread and may also overlap with the final refresh in
-    /// Run.
+    /// Run; the refreshes take turns.
     /// </summary>
     private void Watcher_Changed(object sender, FileSystemEventArgs e)
     {
@@ -281,12 +292,21 @@ public class ScriptRunner
 
         this.testLogFile = e.FullPath;
 
-        this.RefreshTestLogOutput();
+        // An exception on the watcher's thread would end the process, so it is only logged.
+        try
+        {
+            this.RefreshTestLogOutput();
+        }
+        catch (Exception ex)
+        {
+            this.logger.LogWarning(ex, "Could not show the runscript log {Path}.", e.FullPath);
+        }
     }
 
     private void RefreshTestLogOutput()
     {
         // Open log file with file.share.readwrite flag so file is not locked.
+        lock (this.logLock)
         using (var stream = this.fileSystem.FileStream.New(
             this.testLogFile!,
             FileMode.Open,
@@ -298,9 +318,10 @@ public class ScriptRunner
                 var data = reader.ReadToEnd();
                 reader.Close();
 
-                // Only text after the previously shown length is parsed; if the file became
-                // shorter than that, the range throws.
-                var dataReader = new StringReader(data[this.logLength..]);
+                // Only complete lines after the previously shown length are parsed; if the file
+                // became shorter than that, the range throws.
+                var end = data.LastIndexOf('\n') + 1;
+                var dataReader = new StringReader(data[this.logLength..end]);
                 string? line;
                 while ((line = dataReader.ReadLine()) != null)
                 {
@@ -348,9 +369,9 @@ public class ScriptRunner
                     this.console.MarkupLine($"[{foreground}]{Markup.Escape(action),-15} {Markup.Escape(reporterOutput)}[/]");
                 }
 
-                // The whole text read so far is recorded, so a partly written last line is not
-                // shown again on the next refresh.
-                this.logLength = data.Length;
+                // The text up to the end of the last complete line is recorded, so a partly
+                // written last line is shown whole on a later refresh.
+                this.logLength = end;
 
                 this.logger.LogInformation($"Processed {this.logLength} bytes of log data.");
             }

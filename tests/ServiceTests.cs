@@ -1,8 +1,13 @@
+using System.Diagnostics;
+using System.IO.Abstractions;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using Keysight.Gateways.Service;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Keysight.Gateways.Tests;
@@ -83,6 +88,52 @@ public sealed class ServiceTests : IAsyncLifetime
         var response = await http.PutAsJsonAsync($"connection/tutorial/{StudioTests.Tutorial}", new { connectionDisplayName = "x" });
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    /// <summary>
+    /// Start and Stop of a child gateway return once the child ends, whether or not it reported that it ran or stopped.
+    /// </summary>
+    [Theory]
+    [InlineData("exit 3", ConnectionPhase.Failed)]
+    [InlineData("echo '{\"MessageType\":\"Progress\",\"Status\":\"Connecting\",\"Message\":\"m\"}'; exec sleep 30", ConnectionPhase.Starting)]
+    public async Task ChildClientReturnsWhenTheChildEnds(string script, ConnectionPhase started)
+    {
+        var fileSystem = new FileSystem();
+        var connections = new ConnectionClient(this.temp.Store(), Program.Gateways, new ServiceCollection().BuildServiceProvider(), NullLogger<ConnectionClient>.Instance);
+        var client = new EpgwClient(connections, new EggplantEnvironment(fileSystem, NullLogger<EggplantEnvironment>.Instance), fileSystem, new EpgwClientOptions(), NullLogger<EpgwClient>.Instance);
+        var connection = new Connection { Metadata = { Name = "c" }, Spec = { Connected = true }, Status = { Phase = ConnectionPhase.Starting } };
+
+        await client.Run(connection, new ProcessStartInfo("sh", ["-c", script]) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true }, default).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(started, connection.Status.Phase);
+
+        await client.Stop(TimeSpan.FromSeconds(1)).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(connection.Spec.Connected);
+    }
+
+    /// <summary>
+    /// A started connection serves its screen over a WebSocket, which ends once the browser closes it.
+    /// </summary>
+    [Fact]
+    public async Task VncWebSocketEndsWhenTheBrowserClosesIt()
+    {
+        using var http = await this.Start(this.temp.Store());
+        await http.PostAsJsonAsync("connection/screenshot", new { connectionDisplayName = "shot", screenshotPath = this.temp.RedPng() });
+        var id = (string?)(await http.GetFromJsonAsync<JsonObject>("connection"))!["items"]![0]!["metadata"]!["name"];
+        (await http.PostAsync($"connection/screenshot/{id}/start", null)).EnsureSuccessStatusCode();
+        while ((int?)(await http.GetFromJsonAsync<JsonObject>($"connection/screenshot/{id}"))!["status"]!["vncPort"] == 0)
+        {
+            await Task.Delay(100);
+        }
+
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri(http.BaseAddress!.ToString().Replace("http", "ws") + $"connection/screenshot/{id}/vnc"), default);
+        var buffer = new byte[64];
+        var received = await socket.ReceiveAsync(buffer, default);
+        Assert.Equal("RFB 003.008\n", System.Text.Encoding.ASCII.GetString(buffer, 0, received.Count));
+
+        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
+        await Record.ExceptionAsync(() => socket.ReceiveAsync(buffer, default)).WaitAsync(TimeSpan.FromSeconds(10));
+        (await http.PostAsync($"connection/screenshot/{id}/stop", null)).EnsureSuccessStatusCode();
     }
 
     private static string CreateKeyFolder()

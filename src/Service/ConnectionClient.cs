@@ -129,7 +129,7 @@ public class ConnectionClient : IAsyncDisposable
 
         try
         {
-            // A child that exits before it runs never completes Start, but reports Spec.Connected = false.
+            // A child that exits before it runs completes Start and reports Spec.Connected = false.
             var started = client.Start(connection, variables, this.store.GetLogOptions(id));
             while (true)
             {
@@ -268,7 +268,7 @@ public class ConnectionClient : IAsyncDisposable
     {
         try
         {
-            // Stop kills the child after the timeout, but may not complete when the child never reported that it ran.
+            // Stop kills the child after the timeout and completes once the child's output ends.
             await client.Stop(StopTimeout).WaitAsync(StopTimeout * 2, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is TimeoutException or InvalidOperationException)

@@ -238,7 +238,8 @@ public class ConnectionController : ControllerBase
     [ProducesResponseType(typeof(object), 200, "text/event-stream")]
     public async Task Watch(CancellationToken cancellationToken)
     {
-        var stoppingToken = this.applicationLifetime.ApplicationStopping.CombineWith(cancellationToken).Token;
+        using var stopping = this.applicationLifetime.ApplicationStopping.CombineWith(cancellationToken);
+        var stoppingToken = stopping.Token;
 
         var response = this.HttpContext.Response;
         response.Headers.Append("Cache-Control", "no-cache");
@@ -309,7 +310,8 @@ public class ConnectionController : ControllerBase
             var vncToWebSocketReadTask = stream.CopyToAsync(webSocketStream);
             var webSocketToVncReadTask = webSocketStream.CopyToAsync(stream);
 
-            await Task.WhenAll(vncToWebSocketReadTask, webSocketToVncReadTask);
+            // Once either side ends, leaving the using blocks closes both streams, which ends the other copy.
+            await Task.WhenAny(vncToWebSocketReadTask, webSocketToVncReadTask);
         }
         else
         {

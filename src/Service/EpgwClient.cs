@@ -267,6 +267,13 @@ public class EpgwClient : GatewayClient
         connection.Status.WebDriverUrl = null;
         connection.Spec.Connected = false;
         await this.connectionClient.UpdateConnection(connection, cancellationToken);
+
+        if (streamId == STDOUT)
+        {
+            // The process has ended, so Start and Stop wait no longer for messages that cannot come.
+            this.running.TrySetResult();
+            this.stopping.TrySetResult();
+        }
 #pragma warning restore SA1113 // Comma should be on the same line as previous parameter
     }
 

@@ -222,9 +222,10 @@ namespace Keysight.Gateways.Service
 
         public void Dispose()
         {
-            // SetResult throws if called twice, so this object must be disposed only once.
-            this.taskCompletionSource.SetResult();
+            // TrySetResult lets a second Dispose pass, as the dispose pattern permits.
+            this.taskCompletionSource.TrySetResult();
             this.watcher?.Dispose();
+            this.onChange.Dispose();
             // The reader passed in is disposed here, so this store owns its lifetime.
             this.eggplantDefaults.Dispose();
         }
