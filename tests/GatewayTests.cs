@@ -130,6 +130,33 @@ public sealed class GatewayTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// Cancelling a "runscript" run kills the runscript, so the run ends at once.
+    /// </summary>
+    [Fact]
+    public async Task CancelledRunScriptKillsTheRunscript()
+    {
+        var runscript = this.temp.Path("runscript");
+        File.WriteAllText(runscript, $"#!/bin/sh\ntouch '{this.temp.Path("started")}'\nexec sleep 60\n");
+        File.SetUnixFileMode(runscript, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        this.environment.Set("PATH", $"{this.temp.Root}{Path.PathSeparator}{Environment.GetEnvironmentVariable("PATH")}");
+        await this.AddShot(this.temp.RedPng());
+        var script = this.temp.Path(Path.Combine("suite", "Tests", "a.script"));
+        Directory.CreateDirectory(Path.GetDirectoryName(script)!);
+        File.WriteAllText(script, "Log \"hello\"\n");
+        using var cancel = new CancellationTokenSource();
+
+        var run = new GatewayOperations(Program.Gateways, new GatewayEnvironmentVariables(), null)
+            .RunScript("shot", null, null, new ScriptRunnerOptions { Script = script }, new GatewayEnvironmentVariables(), this.temp.Store(), cancel.Token);
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); !File.Exists(this.temp.Path("started")); await Task.Delay(100))
+        {
+            Assert.True(DateTime.UtcNow < deadline && !run.IsCompleted, "runscript did not start.");
+        }
+
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(15)));
+    }
+
     private static string? Property(XDocument document, string name) =>
         document.Descendants("property").SingleOrDefault(p => (string?)p.Attribute("name") == name)?.Attribute("value")?.Value;
 
