@@ -258,6 +258,8 @@ public class EpgwClient : GatewayClient
 
         if (this.HasOutputStreamEndedAbruptly(streamId, connection))
         {
+            // The output can end before the process has been reaped, and ExitCode throws until then.
+            await this.process!.WaitForExitAsync(cancellationToken);
             this.logger.LogInformation($"The process has exited with exit code {this.process?.ExitCode}");
             connection.Status.Phase = ConnectionPhase.Failed;
             connection.Status.Message = string.IsNullOrEmpty(connection.Status.Message) ? $"The Eggplant Gateway process exited unexpectedly with exit code {this.process?.ExitCode}" : connection.Status.Message;
