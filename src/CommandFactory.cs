@@ -243,7 +243,7 @@ public class CommandFactory
         var singleConnection = new Option<bool>("--singleConnection", "Only allow one connection, the gateway closes when the connections drops.") { IsRequired = false };
         var bonjour = new Option<bool>("--bonjour", "Register the gateway instance with Bonjour") { IsRequired = false };
         var password = new Option<string>("--password", "The password a user must provide to connect to the VNC endpoint") { IsRequired = false };
-        var service = new Option<string>("--certificate", "The certificate used for transport-level security") { IsRequired = false };
+        var certificate = new Option<string>("--certificate", "The certificate used for transport-level security") { IsRequired = false };
 
         command.AddArgument(name);
         command.AddOption(vncPort);
@@ -254,14 +254,14 @@ public class CommandFactory
         command.AddOption(host);
         command.AddOption(bonjour);
         command.AddOption(password);
-        command.AddOption(service);
+        command.AddOption(certificate);
 
         // The binder gets a new GatewayEnvironmentVariables instance instead of the injected
         // field, and the handler separately gets a GatewayEnvironmentVariablesBinder.
         command.SetHandler(
             this.gatewayOperations.Vnc,
             name,
-            new GatewayOptionsBinder(host, vncPort, webDriverPort, singleConnection, this.StdInOption, bonjour, password, service, new GatewayEnvironmentVariables()),
+            new GatewayOptionsBinder(host, vncPort, webDriverPort, singleConnection, this.StdInOption, bonjour, password, certificate, new GatewayEnvironmentVariables()),
             machineReadable,
             new GatewayEnvironmentVariablesBinder(),
             this.settingsStoreBinder,
@@ -734,18 +734,18 @@ public class CommandFactory
         // The value must be from 1 to 100 inclusive; 0 and 101 are both rejected. If the cast to
         // Option<int> fails, the error message is set but execution continues into
         // GetValueForOption with a null option.
-        screenQuality.AddValidator((commandResult) =>
+        screenQuality.AddValidator((optionResult) =>
         {
-            var screenQualityOption = commandResult.Option as Option<int>;
+            var screenQualityOption = optionResult.Option as Option<int>;
             if (screenQualityOption is null)
             {
-                commandResult.ErrorMessage = "Invalid image quality option.";
+                optionResult.ErrorMessage = "Invalid image quality option.";
             }
 
-            var screenQualityValue = commandResult.GetValueForOption(screenQualityOption);
+            var screenQualityValue = optionResult.GetValueForOption(screenQualityOption);
             if (screenQualityValue < 1 || screenQualityValue > 100)
             {
-                commandResult.ErrorMessage = "The image quality value should be between 1 and 100, where 1 is the lowest quality and 100 is the highest quality.";
+                optionResult.ErrorMessage = "The image quality value should be between 1 and 100, where 1 is the lowest quality and 100 is the highest quality.";
             }
         });
 
@@ -1129,20 +1129,20 @@ public class CommandFactory
         // The accepted values are 2, 3, or no value at all, which is the default set below. Any
         // other number, for example 4, is rejected. A value that fails to convert goes to the
         // catch block and gets the same message.
-        rdpVersion.AddValidator((commandResult) =>
+        rdpVersion.AddValidator((optionResult) =>
         {
-            var rdpSecurityOption = commandResult.Option as Option<int?>;
+            var rdpVersionOption = optionResult.Option as Option<int?>;
             try
             {
-                var rdpSecurityOptionValue = commandResult.GetValueForOption(rdpSecurityOption);
-                if (rdpSecurityOptionValue != 2 && rdpSecurityOptionValue != 3 && rdpSecurityOptionValue != null)
+                var rdpVersionValue = optionResult.GetValueForOption(rdpVersionOption);
+                if (rdpVersionValue != 2 && rdpVersionValue != 3 && rdpVersionValue != null)
                 {
-                    commandResult.ErrorMessage = "RDP version are invalid. Please provide supported version: 2 or 3";
+                    optionResult.ErrorMessage = "RDP version are invalid. Please provide supported version: 2 or 3";
                 }
             }
             catch
             {
-                commandResult.ErrorMessage = "RDP version are invalid. Please provide supported version: 2 or 3";
+                optionResult.ErrorMessage = "RDP version are invalid. Please provide supported version: 2 or 3";
             }
         });
 
@@ -1681,43 +1681,43 @@ public class CommandFactory
             throw new ArgumentNullException(nameof(library));
         }
 
-        var setlocationCommand = new Command("setlocation", "setting the device location.") { IsHidden = true };
+        var setLocationCommand = new Command("setlocation", "setting the device location.") { IsHidden = true };
 
         var latitude = new Option<double>("--latitude", "latitude of the new location.") { IsRequired = true };
-        setlocationCommand.AddOption(latitude);
+        setLocationCommand.AddOption(latitude);
 
         var longitude = new Option<double>("--longitude", "longitude of the new location.") { IsRequired = true };
-        setlocationCommand.AddOption(longitude);
+        setLocationCommand.AddOption(longitude);
 
         // Altitude is optional and defaults to 0 when omitted, because the option is a
         // non-nullable int.
         var altitude = new Option<int>("--altitude", "altitude of the new location.") { IsRequired = false };
-        setlocationCommand.AddOption(altitude);
+        setLocationCommand.AddOption(altitude);
 
         var user = this.UserOption;
         var apiKey = this.ApiKeyOption;
         var dataCenter = this.DataCenterOption;
         // Unlike the other Sauce commands, this one binds a SauceOnDemandClient rather than a
         // SauceApiClient.
-        var sauceApiClientBinder = new SauceClientBinder<SauceOnDemandClient>(user, apiKey, dataCenter, this.LogOption, this.LogLevelOption, this.SettingsOption);
-        setlocationCommand.AddOption(user);
-        setlocationCommand.AddOption(apiKey);
-        setlocationCommand.AddOption(dataCenter);
+        var sauceOnDemandClientBinder = new SauceClientBinder<SauceOnDemandClient>(user, apiKey, dataCenter, this.LogOption, this.LogLevelOption, this.SettingsOption);
+        setLocationCommand.AddOption(user);
+        setLocationCommand.AddOption(apiKey);
+        setLocationCommand.AddOption(dataCenter);
 
-        setlocationCommand.SetHandler(library.SetLocation, latitude, longitude, altitude, new ConsoleWriterBinder(this.consoleWriteStyleOption, this.VerboseOption), sauceApiClientBinder, Bind.FromServiceProvider<CancellationToken>());
+        setLocationCommand.SetHandler(library.SetLocation, latitude, longitude, altitude, new ConsoleWriterBinder(this.consoleWriteStyleOption, this.VerboseOption), sauceOnDemandClientBinder, Bind.FromServiceProvider<CancellationToken>());
 
-        return setlocationCommand;
+        return setLocationCommand;
     }
 
     public virtual Command SauceLabsStorageCommand()
     {
-        var sauceLabsCommand = new Command("sauce-storage", "Library of sauceLabs storage commands.");
+        var sauceLabsStorageCommand = new Command("sauce-storage", "Library of sauceLabs storage commands.");
         // This is global so the remove, apps and upload subcommands all accept --style.
-        sauceLabsCommand.AddGlobalOption(this.consoleWriteStyleOption);
-        sauceLabsCommand.AddCommand(this.RemoveAppsCommand(this.sauceLabsStorageCommands));
-        sauceLabsCommand.AddCommand(this.ListAppsCommand(this.sauceLabsStorageCommands));
-        sauceLabsCommand.AddCommand(this.UploadAppCommand(this.sauceLabsStorageCommands));
-        return sauceLabsCommand;
+        sauceLabsStorageCommand.AddGlobalOption(this.consoleWriteStyleOption);
+        sauceLabsStorageCommand.AddCommand(this.RemoveAppsCommand(this.sauceLabsStorageCommands));
+        sauceLabsStorageCommand.AddCommand(this.ListAppsCommand(this.sauceLabsStorageCommands));
+        sauceLabsStorageCommand.AddCommand(this.UploadAppCommand(this.sauceLabsStorageCommands));
+        return sauceLabsStorageCommand;
     }
 
     public virtual Command RemoveAppsCommand(SauceLabsStorageCommands library)
@@ -1976,20 +1976,20 @@ public class CommandFactory
         // not match. The check is case-insensitive, so
         // "1920X1080" passes. An omitted resolution is null and skips the check. Any exception
         // thrown while reading the value is reported as an invalid resolution.
-        resolution.AddValidator((commandResult) =>
+        resolution.AddValidator((optionResult) =>
         {
-            var rdpResolutionOption = commandResult.Option as Option<string>;
+            var resolutionOption = optionResult.Option as Option<string>;
             try
             {
-                var rdpResolutionOptionValue = commandResult.GetValueForOption(rdpResolutionOption);
-                if (rdpResolutionOptionValue != null && !Regex.Match(rdpResolutionOptionValue, ResolutionPattern, RegexOptions.IgnoreCase).Success)
+                var resolutionValue = optionResult.GetValueForOption(resolutionOption);
+                if (resolutionValue != null && !Regex.Match(resolutionValue, ResolutionPattern, RegexOptions.IgnoreCase).Success)
                 {
-                    commandResult.ErrorMessage = $"{rdpResolutionOptionValue} is not a valid screen resolution.";
+                    optionResult.ErrorMessage = $"{resolutionValue} is not a valid screen resolution.";
                 }
             }
             catch
             {
-                commandResult.ErrorMessage = $"{resolution} is not a valid screen resolution.";
+                optionResult.ErrorMessage = $"{resolution} is not a valid screen resolution.";
             }
         });
 
@@ -2007,11 +2007,11 @@ public class CommandFactory
     [SupportedOSPlatform("windows8.0")]
     private Command SetupSingleSystemCommand()
     {
-        var single_system = new Command("single-system", "Setup single system connection by enabling child session in windows system.");
+        var setup = new Command("single-system", "Setup single system connection by enabling child session in windows system.");
 
-        single_system.SetHandler(this.gatewayOperations.SetupSingleSystem, this.settingsStoreBinder, Bind.FromServiceProvider<IConsole>());
+        setup.SetHandler(this.gatewayOperations.SetupSingleSystem, this.settingsStoreBinder, Bind.FromServiceProvider<IConsole>());
 
-        return single_system;
+        return setup;
     }
 
     public Command AddVncCommand()

@@ -110,7 +110,7 @@ namespace Keysight.Gateways
         /// </returns>
         /// <seealso href="https://learn.microsoft.com/en-us/dotnet/standard/commandline/how-to-customize-parsing-and-invocation"/>
         /// <seealso href="https://github.com/dotnet/command-line-api/blob/main/src/System.CommandLine.Hosting/CommandLineBuilderExtensions.cs"/>
-        public static CommandLineBuilder UseVersionOption(this CommandLineBuilder builder, string version = "25.3.2-0046")
+        public static CommandLineBuilder UseVersionOption(this CommandLineBuilder builder, string version = ThisAssembly.NuGetPackageVersion)
         {
             _ = builder ?? throw new ArgumentNullException(nameof(builder));
             // If a "--version" option is already registered, the builder is returned unchanged so

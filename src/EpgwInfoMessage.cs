@@ -15,6 +15,6 @@ namespace Keysight.Gateways
         /// <summary>
         /// Gets the version of the <c>epgw.exe</c> tool.
         /// </summary>
-        public string Version { get; } = "25.3.2-0046";
+        public string Version { get; } = ThisAssembly.NuGetPackageVersion;
     }
 }

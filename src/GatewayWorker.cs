@@ -58,7 +58,7 @@ namespace Keysight.Gateways
         private readonly IServiceProvider serviceProvider;
 
         /// <summary>
-        /// The <see cref="VncContext"/> allows <see cref="IGateway"/>, <see cref="IVncServer"/>
+        /// The <see cref="VncContext"/> allows <see cref="Gateway"/>, <see cref="IVncServer"/>
         /// to communicate.
         /// </summary>
         private readonly VncContext context;
@@ -117,7 +117,6 @@ namespace Keysight.Gateways
         public GatewayWorker(IVncServer server, VncConnection connection, VncContext context, Gateway gateway, GatewayOptions options, ITelemetryClient telemetryClient, IHostApplicationLifetime hostApplicationLifetime, IServiceProvider serviceProvider, StatusReporter statusReporter, ILogger<GatewayWorker> logger)
         {
             this.telemetryClient = telemetryClient ?? throw new ArgumentNullException(nameof(telemetryClient));
-            this.gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
             this.gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
             this.connection = connection ?? throw new ArgumentNullException(nameof(connection));
             this.server = server ?? throw new ArgumentNullException(nameof(server));
@@ -206,8 +205,7 @@ namespace Keysight.Gateways
                     {
                         if (this.options.WebDriverEndpoint.Port == 0 && serverAddressFeature != null && serverAddressFeature.Addresses.Count == 1)
                         {
-                            var addresses = serverAddressFeature.Addresses.ToArray();
-                            var webDriverUri = new Uri(addresses.Single());
+                            var webDriverUri = new Uri(serverAddressFeature.Addresses.Single());
 
                             this.options.WebDriverEndpoint.Port = webDriverUri.Port;
 

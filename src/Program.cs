@@ -89,7 +89,7 @@ public class Program
 
         return new CommandLineBuilder(rootCommand)
             .UseHelp()
-            .UseVersionOption("25.3.2-0046")
+            .UseVersionOption(ThisAssembly.NuGetPackageVersion)
             .PrintExceptionMessages()
             .UseParseErrorReporting()
             .Build();

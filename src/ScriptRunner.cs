@@ -140,12 +140,12 @@ public class ScriptRunner
         startInfo.ArgumentList.Add("-type");
         startInfo.ArgumentList.Add("vnc");
 
-        var logDir = this.fileSystem.Path.GetDirectoryName(script);
+        var scriptDir = this.fileSystem.Path.GetDirectoryName(script);
         var scriptName = this.fileSystem.Path.GetFileNameWithoutExtension(script);
         // Results go to ../Results/<script name> relative to the script's folder; for
         // /s/Tests/a.script this is /s/Results/a. The directory is created before the watcher is
         // attached to it.
-        var outputDir = this.fileSystem.Path.Combine(logDir, "..", "Results", scriptName);
+        var outputDir = this.fileSystem.Path.Combine(scriptDir, "..", "Results", scriptName);
 
         this.fileSystem.Directory.CreateDirectory(outputDir);
 
@@ -171,8 +171,8 @@ public class ScriptRunner
 
         // Both output streams are drained at the same time so the process cannot stall on a full
         // pipe buffer.
-        var standardOutputTask = this.ReadProcessOutput(process!.StandardOutput);
-        var standardErrorTask = this.ReadProcessOutput(process!.StandardError);
+        var standardOutputTask = this.ReadProcessOutput(process.StandardOutput);
+        var standardErrorTask = this.ReadProcessOutput(process.StandardError);
 
         // A cancelled run kills the runscript, so that its output ends and the wait below returns.
         using var killOnCancel = cancellationToken.Register(() => process.Kill(true));
@@ -181,14 +181,14 @@ public class ScriptRunner
             await Task.WhenAll(
                 standardOutputTask,
                 standardErrorTask,
-                process!.WaitForExitAsync(cancellationToken));
+                process.WaitForExitAsync(cancellationToken));
         }
         finally
         {
             watcher.Dispose();
         }
 
-        this.logger.LogInformation($"The runscript process exited with exit code {process!.ExitCode}");
+        this.logger.LogInformation($"The runscript process exited with exit code {process.ExitCode}");
 
         // The results are only post-processed when a results file was requested and a log file was
         // seen; the XML file is expected next to the log with the same name and an .xml extension.
@@ -207,7 +207,7 @@ public class ScriptRunner
             var propertiesNode = document.SelectSingleNode("/testsuites/testsuite/properties");
             CreatePropertyNode(propertiesNode, "EPBuild", this.environment.EggplantBuild);
             CreatePropertyNode(propertiesNode, "EPVersion", this.environment.EggplantVersion);
-            CreatePropertyNode(propertiesNode, "EPGatewayVersion", "25.3.2-0046");
+            CreatePropertyNode(propertiesNode, "EPGatewayVersion", ThisAssembly.NuGetPackageVersion);
             CreatePropertyNode(propertiesNode, "EPGateway", gateway.ShortName);
             CreatePropertyNode(propertiesNode, "OS", environment.OSDescription);
             CreatePropertyNode(propertiesNode, "OSFamily", environment.OSFamily);
@@ -220,22 +220,22 @@ public class ScriptRunner
             }
 
             // Copy global logfile
-            var xmlResult = document.SelectSingleNode("/testsuites/testsuite/testcase");
+            var testCaseNode = document.SelectSingleNode("/testsuites/testsuite/testcase");
 
             // Add a system-out node to the test case holding the test log data
 
-            var systemOut = xmlResult.AppendChild(document.CreateElement("system-out"));
+            var systemOut = testCaseNode.AppendChild(document.CreateElement("system-out"));
             systemOut.InnerText = this.fileSystem.File.ReadAllText(testLogFile);
 
             // Add a properties node to the test case and list the screenshots in it
             var dir = this.fileSystem.Directory.GetParent(testLogFile);
-            var systemOutInfoNode = xmlResult.AppendChild(document.CreateElement("properties"));
+            var testCasePropertiesNode = testCaseNode.AppendChild(document.CreateElement("properties"));
 
             var ciProject = Environment.GetEnvironmentVariable("CI_PROJECT_DIR");
 
             foreach (var file in dir.GetFiles("*.png"))
             {
-                CreatePropertyNode(systemOutInfoNode, "testrail_attachment", file.FullName);
+                CreatePropertyNode(testCasePropertiesNode, "testrail_attachment", file.FullName);
                 // When a screenshot lies under the CI project folder, an attachment marker with
                 // its relative path is put in front of the test output.
                 if (ciProject != null && file.FullName.StartsWith(ciProject))
@@ -265,9 +265,9 @@ public class ScriptRunner
     /// </summary>
     private void CreatePropertyNode(XmlNode propertiesNode, string name, string value)
     {
-        var epResultInfoNode = propertiesNode.AppendChild(propertiesNode.OwnerDocument.CreateElement("property"));
-        epResultInfoNode.Attributes.Append(propertiesNode.OwnerDocument.CreateAttribute("name")).Value = name;
-        epResultInfoNode.Attributes.Append(propertiesNode.OwnerDocument.CreateAttribute("value")).Value = value;
+        var propertyNode = propertiesNode.AppendChild(propertiesNode.OwnerDocument.CreateElement("property"));
+        propertyNode.Attributes.Append(propertiesNode.OwnerDocument.CreateAttribute("name")).Value = name;
+        propertyNode.Attributes.Append(propertiesNode.OwnerDocument.CreateAttribute("value")).Value = value;
     }
 
     /// <summary>

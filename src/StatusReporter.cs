@@ -97,22 +97,22 @@ namespace Keysight.Gateways
             {
                 // Each step is indeterminate until its awaited event fires, and is then filled to
                 // its maximum so it shows as complete.
-                var progress1 = context.AddTask("[green]Connecting to your device[/]", true, 100);
-                progress1.IsIndeterminate = true;
-                progress1.StartTask();
+                var connectingProgress = context.AddTask("[green]Connecting to your device[/]", true, 100);
+                connectingProgress.IsIndeterminate = true;
+                connectingProgress.StartTask();
 
                 // The three awaits run in order: Connected, then Stopped, then Disconnected. The
                 // returned task finishes only after Disconnected completes, and it never finishes
                 // if any of those tasks is never completed.
                 await this.Context.Connected.Task;
-                progress1.Increment(progress1.MaxValue);
-                progress1.StopTask();
+                connectingProgress.Increment(connectingProgress.MaxValue);
+                connectingProgress.StopTask();
 
-                var progress2Description = string.Empty;
+                var servingDescription = string.Empty;
                 // Reverse VNC dials out to Eggplant Studio, so there is no local port to report.
                 if (this.options.VncEndpoint.GatewayConnectionType == GatewayConnectionType.ReverseVnc)
                 {
-                    progress2Description = $"[green]Connected to Eggplant Studio[/]";
+                    servingDescription = $"[green]Connected to Eggplant Studio[/]";
                 }
                 else
                 {
@@ -122,29 +122,29 @@ namespace Keysight.Gateways
                     // otherwise only the VNC port is listed.
                     if (webDriverEndpoint is null || !webDriverEndpoint.Port.HasValue)
                     {
-                        progress2Description = $"[green]Listening at port {this.options.VncEndpoint.Port}[/]";
+                        servingDescription = $"[green]Listening at port {this.options.VncEndpoint.Port}[/]";
                     }
                     else
                     {
-                        progress2Description = $"[green]Listening at port {this.options.VncEndpoint.Port} (VNC) and {this.options.WebDriverEndpoint.Port} (WebDriver)[/]";
+                        servingDescription = $"[green]Listening at port {this.options.VncEndpoint.Port} (VNC) and {this.options.WebDriverEndpoint.Port} (WebDriver)[/]";
                     }
                 }
 
-                var progress2 = context.AddTask(progress2Description, true, 100);
-                progress2.IsIndeterminate = true;
-                progress2.StartTask();
+                var servingProgress = context.AddTask(servingDescription, true, 100);
+                servingProgress.IsIndeterminate = true;
+                servingProgress.StartTask();
 
                 await this.Context.Stopped.Task;
-                progress2.Increment(progress2.MaxValue);
-                progress2.StopTask();
+                servingProgress.Increment(servingProgress.MaxValue);
+                servingProgress.StopTask();
 
-                var progress3 = context.AddTask("[green]Shutting down your device[/]", true, 100);
-                progress3.IsIndeterminate = true;
-                progress3.StartTask();
+                var shuttingDownProgress = context.AddTask("[green]Shutting down your device[/]", true, 100);
+                shuttingDownProgress.IsIndeterminate = true;
+                shuttingDownProgress.StartTask();
 
                 await this.Context.Disconnected.Task;
-                progress3.Increment(progress3.MaxValue);
-                progress3.StopTask();
+                shuttingDownProgress.Increment(shuttingDownProgress.MaxValue);
+                shuttingDownProgress.StopTask();
             });
         }
     }

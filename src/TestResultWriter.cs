@@ -50,7 +50,7 @@ namespace Keysight.Gateways
         /// <param name="path">
         /// The path to the file to write.
         /// </param>
-        /// <param name="automationID">
+        /// <param name="automationId">
         /// The ID of the test suite or test case which is being executed.
         /// </param>
         /// <param name="status">
@@ -65,7 +65,7 @@ namespace Keysight.Gateways
         /// <param name="elapsed">
         /// The amount of time the test suite or case took to run.
         /// </param>
-        public virtual void Write(string path, string? automationID, string status, string? output, DateTimeOffset runDate, TimeSpan elapsed)
+        public virtual void Write(string path, string? automationId, string status, string? output, DateTimeOffset runDate, TimeSpan elapsed)
         {
             // FileMode.Create overwrites any existing file at the path.
             using (Stream fileStream = this.fileSystem.File.Open(path, FileMode.Create, FileAccess.Write))
@@ -106,9 +106,9 @@ namespace Keysight.Gateways
                     WriteProperty(writer, "EPGatewayVersion", this.environment.GatewayVersion);
 
                     // write the automation id property
-                    if (automationID is not null)
+                    if (automationId is not null)
                     {
-                        WriteProperty(writer, "AutomationID", automationID);
+                        WriteProperty(writer, "AutomationID", automationId);
                     }
 
                     // end of </properties>

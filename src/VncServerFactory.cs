@@ -36,7 +36,7 @@ namespace Keysight.Gateways
     public class VncServerFactory
     {
         private readonly Gateway gateway;
-        private readonly GatewayConnectionOptions gatewayOptions;
+        private readonly GatewayConnectionOptions connectionOptions;
         private readonly IGatewaySettingsStore gatewaySettingsStore;
 
         /// <summary>
@@ -45,10 +45,10 @@ namespace Keysight.Gateways
         public Func<IWebHostBuilder, IWebHostBuilder> AddWebServer { get; set; } = WebHostBuilderKestrelExtensions.UseKestrel;
 
 
-        public VncServerFactory(Gateway gateway, GatewayConnectionOptions gatewayOptions, IGatewaySettingsStore gatewaySettingsStore)
+        public VncServerFactory(Gateway gateway, GatewayConnectionOptions connectionOptions, IGatewaySettingsStore gatewaySettingsStore)
         {
             this.gateway = gateway ?? throw new ArgumentNullException(nameof(gateway));
-            this.gatewayOptions = gatewayOptions ?? throw new ArgumentNullException(nameof(gatewayOptions));
+            this.connectionOptions = connectionOptions ?? throw new ArgumentNullException(nameof(connectionOptions));
             this.gatewaySettingsStore = gatewaySettingsStore ?? throw new ArgumentNullException(nameof(gatewaySettingsStore));
         }
 
@@ -72,10 +72,10 @@ namespace Keysight.Gateways
 
             hostBuilder.ConfigureServices((hostContext, services) =>
             {
-                services.Configure<PostHogOptions>(g =>
+                services.Configure<PostHogOptions>(postHogOptions =>
                 {
-                    g.HostUrl = new Uri("https://eu.posthog.com/");
-                    g.ProjectApiKey = "<posthog-project-api-key>";
+                    postHogOptions.HostUrl = new Uri("https://eu.posthog.com/");
+                    postHogOptions.ProjectApiKey = "<posthog-project-api-key>";
                 });
 
                 var vncContext = new VncContext();
@@ -132,7 +132,7 @@ namespace Keysight.Gateways
                 }
 
                 services.AddSingleton(this.gateway);
-                services.AddSingleton(this.gatewayOptions.JpegParameters);
+                services.AddSingleton(this.connectionOptions.JpegParameters);
 
                 // We cannot simply use an IConsole in the TelemetryClient because its constructor needs
                 // to be empty for Moq.
@@ -140,7 +140,7 @@ namespace Keysight.Gateways
                 services.AddSingleton<IPostHogClient, PostHogClient>();
                 services.AddSingleton<EggplantDefaultsReader>();
                 // Runs after the shared services so the gateway can read or override them.
-                this.gateway.Configure(hostContext, services, this.gatewayOptions);
+                this.gateway.Configure(hostContext, services, this.connectionOptions);
 
                 // Default to port 5500 for reverse VNC servers because that's what VNC Viewer expects.
                 options.VncEndpoint.Port = options.VncEndpoint.Port ?? (options.VncEndpoint.GatewayConnectionType == GatewayConnectionType.ReverseVnc ? 5500 : 5900);
@@ -148,7 +148,7 @@ namespace Keysight.Gateways
                 services.AddHostedService<GatewayWorker>();
             });
 
-            if (this.gateway.HasWebDriverSupport(this.gatewayOptions))
+            if (this.gateway.HasWebDriverSupport(this.connectionOptions))
             {
                 hostBuilder.ConfigureWebHost(webBuilder =>
                 {
@@ -203,8 +203,7 @@ namespace Keysight.Gateways
                             services.AddAuthorization();
                         }
 
-                        var builder = services.AddReverseProxy();
-                        builder.LoadFromMemory();
+                        services.AddReverseProxy().LoadFromMemory();
                     });
 
                     webBuilder.Configure(configureApp =>
@@ -319,7 +318,7 @@ namespace Keysight.Gateways
                                 return;
                             }
 
-                            context.Response.StatusCode = 404;
+                            context.Response.StatusCode = StatusCodes.Status404NotFound;
                             await context.Response.WriteAsJsonAsync(
                                 new WebDriverResponse<WebDriverError>()
                                 {
@@ -342,7 +341,7 @@ namespace Keysight.Gateways
 
                             context.Response.StatusCode = StatusCodes.Status404NotFound;
 
-                            await context.Response.WriteAsync("Eggplant Gateway version 25.3.2-46+6538ad9b6d");
+                            await context.Response.WriteAsync($"Eggplant Gateway version {ThisAssembly.AssemblyInformationalVersion}");
                         });
                     });
                 });
