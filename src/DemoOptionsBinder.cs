@@ -68,7 +68,7 @@ namespace Keysight.Gateways
 
             // Options that were not given on the command line bind to their defaults, for example
             // 0 seconds of delay unless the option declares another default.
-            DemoOptions epgwOptions = new DemoOptions
+            var options = new DemoOptions
             {
                 TraceFileName = bindingContext.ParseResult.GetValueForOption(this.traceFileNameOption),
                 ConnectDelay = bindingContext.ParseResult.GetValueForOption(this.connectDelayOption),
@@ -79,9 +79,9 @@ namespace Keysight.Gateways
 
             // The shared connection settings are filled in after the demo-specific ones, on the
             // same instance that is then returned.
-            this.InitializeConnectionOptions(bindingContext, epgwOptions);
+            this.InitializeConnectionOptions(bindingContext, options);
 
-            return epgwOptions;
+            return options;
         }
     }
 }

@@ -16,13 +16,13 @@ namespace Keysight.Gateways
         /// Name of the gateway this binder serves, copied into every set of options it initializes;
         /// it does not come from the parsed command line.
         /// </summary>
-        private readonly string gateway;
+        private readonly string gatewayName;
         private readonly Option<string> nameOption;
         private readonly Option<TJSubsamplingOption> subsamplingOption;
 
-        public GatewayConnectionOptionsBinder(string gateway, Option<string> nameOption, Option<TJSubsamplingOption> subsamplingOption)
+        public GatewayConnectionOptionsBinder(string gatewayName, Option<string> nameOption, Option<TJSubsamplingOption> subsamplingOption)
         {
-            this.gateway = gateway;
+            this.gatewayName = gatewayName;
             this.nameOption = nameOption;
             this.subsamplingOption = subsamplingOption;
         }
@@ -36,7 +36,7 @@ namespace Keysight.Gateways
             ArgumentNullException.ThrowIfNull(options);
             ArgumentNullException.ThrowIfNull(bindingContext);
 
-            options.GatewayName = this.gateway;
+            options.GatewayName = this.gatewayName;
             options.ConnectionName = bindingContext.ParseResult.GetValueForOption<string>(this.nameOption);
             // JpegParameters is always replaced with a new object, so any parameters set on the
             // options beforehand are discarded.

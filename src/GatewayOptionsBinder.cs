@@ -62,7 +62,7 @@ namespace Keysight.Gateways
             string password = bindingContext.ParseResult.GetValueForOption(this.passwordOption);
             string certificate = bindingContext.ParseResult.GetValueForOption(this.certificateOption);
 
-            var result = new GatewayOptions()
+            return new GatewayOptions()
             {
                 StdIn = stdIn,
                 Bonjour = bonjour,
@@ -82,8 +82,6 @@ namespace Keysight.Gateways
                     Certificate = certificate,
                 },
             };
-
-            return result;
         }
     }
 }

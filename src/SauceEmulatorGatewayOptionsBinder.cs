@@ -142,12 +142,10 @@ public class SauceEmulatorGatewayOptionsBinder : GatewayConnectionOptionsBinder<
             },
         };
 
-        var options = gatewayOptions;
-
         // The shared connection settings (name, subsampling) are filled in by the base class after
         // the Sauce-specific values are set.
-        this.InitializeConnectionOptions(bindingContext, options);
+        this.InitializeConnectionOptions(bindingContext, gatewayOptions);
 
-        return options;
+        return gatewayOptions;
     }
 }

@@ -163,7 +163,7 @@ namespace Keysight.Gateways.EggplantDefaults
                         return null;
                     }
 
-                    NSDictionary value = new NSDictionary();
+                    NSDictionary value;
                     using (var fs = this.fileSystem.FileStream.New(this.path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                     {
                         // The cast throws if the root of the plist is not a dictionary.
@@ -206,8 +206,7 @@ namespace Keysight.Gateways.EggplantDefaults
         {
             get
             {
-                NSDictionary? content = this.Content;
-                return content?.GetString("LogLevel");
+                return this.Content?.GetString("LogLevel");
             }
         }
 
@@ -230,12 +229,10 @@ namespace Keysight.Gateways.EggplantDefaults
 
         public string RemoveCDataSections(string xml)
         {
-            string result = System.Text.RegularExpressions.Regex.Replace(
+            return System.Text.RegularExpressions.Regex.Replace(
                 xml,
                 @"<!\[CDATA\[(.*?)\]\]>",
                 match => SecurityElement.Escape(match.Groups[1].Value));
-
-            return result;
         }
 
         public void Dispose()

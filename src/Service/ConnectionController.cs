@@ -79,7 +79,7 @@ public class ConnectionController : ControllerBase
     }
 
     [NonAction]
-    public virtual GatewayConnectionOptions? GetGatewayConnectionOptions(JsonElement connectionOptions, Type gatewayType)
+    public virtual GatewayConnectionOptions? GetGatewayConnectionOptions(JsonElement connectionOptions, Type optionsType)
     {
         var options = new JsonSerializerOptions
         {
@@ -87,7 +87,7 @@ public class ConnectionController : ControllerBase
             NumberHandling = JsonNumberHandling.AllowReadingFromString,
         };
 
-        return JsonSerializer.Deserialize(connectionOptions, gatewayType, options) as GatewayConnectionOptions;
+        return JsonSerializer.Deserialize(connectionOptions, optionsType, options) as GatewayConnectionOptions;
     }
 
     /// <summary>

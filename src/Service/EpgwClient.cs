@@ -188,8 +188,8 @@ public class EpgwClient : GatewayClient
             message += line;
             if (message.EndsWith("}"))
             {
-                var messageType = System.Text.Json.JsonSerializer.Deserialize<EpgwMessage>(message);
-                switch (messageType!.MessageType)
+                var epgwMessage = System.Text.Json.JsonSerializer.Deserialize<EpgwMessage>(message);
+                switch (epgwMessage!.MessageType)
                 {
                     case EpgwMessageType.Info:
                         System.Text.Json.JsonSerializer.Deserialize<EpgwInfoMessage>(message);

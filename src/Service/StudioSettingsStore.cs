@@ -241,13 +241,11 @@ namespace Keysight.Gateways.Service
             // the result.
             var logLevel = this.GetStudioLogLevel();
 
-            LogOptions logOptions = new LogOptions()
+            return new LogOptions()
             {
                 LogDirectory = this.GatewaySettingsStoreOptions?.LogOptions?.LogDirectory,
                 LogLevel = logLevel
             };
-
-            return logOptions;
         }
 
         /// <summary>
