@@ -110,7 +110,7 @@ public sealed class AndroidTests : IDisposable
 
     private static void AssertRed(VncClient client, int x, int y)
     {
-        var pixel = client.Rgb!.AsSpan(((y * client.Width) + x) * 3, 3).ToArray();
+        var pixel = client.Rgb.AsSpan(((y * client.Width) + x) * 3, 3).ToArray();
         Assert.True(pixel[0] > 180 && pixel[1] < 70 && pixel[2] < 70, $"expected red at {x},{y}, got {string.Join(',', pixel)}");
     }
 

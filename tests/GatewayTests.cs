@@ -33,7 +33,7 @@ public sealed class GatewayTests : IDisposable
         using (var client = await Cli.ConnectVnc(port))
         {
             Assert.Equal(("shot", 4, 4), (client.Name, client.Width, client.Height));
-            Assert.Equal([255, 0, 0], client.Rgb![..3]);
+            Assert.Equal([255, 0, 0], client.Rgb[..3]);
         }
 
         Assert.Equal(0, (await run.WaitAsync(TimeSpan.FromSeconds(20))).Code);
@@ -67,9 +67,9 @@ public sealed class GatewayTests : IDisposable
     {
         await this.AddShot(imageExists ? this.temp.RedPng() : this.temp.Path("missing.png"));
         var results = this.temp.Path("results.xml");
-        string[] id = automationId is null ? [] : ["--automationId", automationId];
+        string[] automationIdOption = automationId is null ? [] : ["--automationId", automationId];
 
-        var (code, _, _) = await Cli.Run(["test", "shot", "-r", results, "--vncPort", "0", "--settings", this.temp.Settings, .. id]);
+        var (code, _, _) = await Cli.Run(["test", "shot", "-r", results, "--vncPort", "0", "--settings", this.temp.Settings, .. automationIdOption]);
 
         Assert.Equal(exitCode, code);
         var document = XDocument.Load(results);
@@ -114,9 +114,9 @@ public sealed class GatewayTests : IDisposable
         }
 
         var results = this.temp.Path("results.xml");
-        string[] id = automationId is null ? [] : ["--automationId", automationId];
+        string[] automationIdOption = automationId is null ? [] : ["--automationId", automationId];
 
-        var (code, _, _) = await Cli.Run(["runscript", "shot", script, "-r", results, "--settings", this.temp.Settings, .. id]);
+        var (code, _, _) = await Cli.Run(["runscript", "shot", script, "-r", results, "--settings", this.temp.Settings, .. automationIdOption]);
 
         Assert.Equal(exitCode, code);
         Assert.Equal(scriptExists, File.Exists(results));

@@ -150,7 +150,7 @@ public sealed class RdpTests : IClassFixture<ShadowServers>, IDisposable
         using (var client = await Cli.ConnectVnc(port))
         {
             Assert.Equal((640, 480), (client.Width, client.Height));
-            Assert.Equal([0x33, 0x66, 0xcc], client.Rgb![..3]);
+            Assert.Equal([0x33, 0x66, 0xcc], client.Rgb[..3]);
         }
 
         Assert.Equal(0, (await run.WaitAsync(TimeSpan.FromSeconds(20))).Code);

@@ -96,7 +96,7 @@ public sealed class ServiceTests : IAsyncLifetime
     [Theory]
     [InlineData("exit 3", ConnectionPhase.Failed)]
     [InlineData("echo '{\"MessageType\":\"Progress\",\"Status\":\"Connecting\",\"Message\":\"m\"}'; exec sleep 30", ConnectionPhase.Starting)]
-    public async Task ChildClientReturnsWhenTheChildEnds(string script, ConnectionPhase started)
+    public async Task ChildClientReturnsWhenTheChildEnds(string script, ConnectionPhase expectedPhase)
     {
         var fileSystem = new FileSystem();
         var connections = new ConnectionClient(this.temp.Store(), Program.Gateways, new ServiceCollection().BuildServiceProvider(), NullLogger<ConnectionClient>.Instance);
@@ -104,7 +104,7 @@ public sealed class ServiceTests : IAsyncLifetime
         var connection = new Connection { Metadata = { Name = "c" }, Spec = { Connected = true }, Status = { Phase = ConnectionPhase.Starting } };
 
         await client.Run(connection, new ProcessStartInfo("sh", ["-c", script]) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true }, default).WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(started, connection.Status.Phase);
+        Assert.Equal(expectedPhase, connection.Status.Phase);
 
         await client.Stop(TimeSpan.FromSeconds(1)).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.False(connection.Spec.Connected);

@@ -19,7 +19,7 @@ public sealed class AdbStandIn
 
     private readonly string directory = Environment.GetEnvironmentVariable("ADB_STANDIN_DIR") is { Length: > 0 } dir ? dir : Path.Combine(Path.GetTempPath(), "adb-standin");
 
-    private string Tunnels => Path.Combine(this.directory, "tunnels");
+    private string TunnelsFile => Path.Combine(this.directory, "tunnels");
 
     /// <summary>
     /// Runs one adb command; returns its exit code.
@@ -40,20 +40,20 @@ public sealed class AdbStandIn
         }
 
         Directory.CreateDirectory(this.directory);
-        var tunnels = File.Exists(this.Tunnels) ? File.ReadAllLines(this.Tunnels).ToList() : [];
+        var tunnels = File.Exists(this.TunnelsFile) ? File.ReadAllLines(this.TunnelsFile).ToList() : [];
         switch (args)
         {
             case ["devices"]:
                 Console.WriteLine($"List of devices attached\n{string.Concat(devices.Select(d => $"{d}\tdevice\n"))}");
                 return 0;
             case ["reverse", "--remove-all"]:
-                File.WriteAllText(this.Tunnels, string.Empty);
+                File.WriteAllText(this.TunnelsFile, string.Empty);
                 return 0;
             case ["reverse", "--remove", var remote]:
-                File.WriteAllLines(this.Tunnels, tunnels.Where(t => t.Split(' ')[0] != remote));
+                File.WriteAllLines(this.TunnelsFile, tunnels.Where(t => t.Split(' ')[0] != remote));
                 return 0;
             case ["reverse", var remote, var local]:
-                File.WriteAllLines(this.Tunnels, tunnels.Where(t => t.Split(' ')[0] != remote).Append($"{remote} {local}"));
+                File.WriteAllLines(this.TunnelsFile, tunnels.Where(t => t.Split(' ')[0] != remote).Append($"{remote} {local}"));
                 return 0;
             case ["push", var file, ..]:
                 Console.WriteLine($"{file}: 1 file pushed.");

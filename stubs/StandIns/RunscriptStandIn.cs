@@ -25,7 +25,7 @@ public sealed class RunscriptStandIn
     {
         string? script = null, password = null;
         string host = "127.0.0.1", type = "vnc";
-        int port = 5900;
+        int port = VncClient.DefaultPort;
         try
         {
             for (int i = 0; i < args.Length; i++)

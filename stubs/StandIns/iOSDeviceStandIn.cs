@@ -242,19 +242,19 @@ public sealed class iOSDeviceStandIn : IDisposable
         /// <summary>Returns the handler of a device port, or null when nothing listens there.</summary>
         public Func<Stream, Task>? Handler(int port) => port switch
         {
-            62078 => this.Lockdown,
+            AppleDevices.LockdownClient.Port => this.Lockdown,
             8100 => this.WebDriverAgent,
             _ => this.started.TryRemove(port, out var service) ? this.Service(service) : null,
         };
 
         private Func<Stream, Task>? Service(string name) => name switch
         {
-            "com.apple.mobile.installation_proxy" => this.InstallationProxy,
-            "com.apple.afc" => this.Afc,
-            "com.apple.amfi.lockdown" => this.DeveloperModeService,
-            "com.apple.screenmirroring.switch" => this.ScreenMirrorSwitch,
-            "com.apple.mobile.mobile_image_mounter" => this.ImageMounter,
-            "com.apple.instruments.remoteserver.DVTSecureSocketProxy" => this.ProcessControl,
+            AppleDevices.InstallationProxy.ServiceName => this.InstallationProxy,
+            AppleDevices.AfcClient.ServiceName => this.Afc,
+            AppleDevices.DeveloperModeService.ServiceName => this.DeveloperModeService,
+            AppleDevices.ScreenMirrorSwitch.ServiceName => this.ScreenMirrorSwitch,
+            AppleDevices.ImageMounter.ServiceName => this.ImageMounter,
+            AppleDevices.ProcessControl.ServiceName => this.ProcessControl,
             _ => null,
         };
 
