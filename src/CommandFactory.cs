@@ -124,7 +124,7 @@ public class CommandFactory
     {
         var root = new RootCommand("")
         {
-            Description = "Keysight Eggplant Gateways",
+            Description = ThisAssembly.AssemblyTitle,
         };
 
         root.AddGlobalOption(this.SettingsOption);
@@ -174,7 +174,7 @@ public class CommandFactory
     {
         var root = new RootCommand("")
         {
-            Description = "Keysight Eggplant Gateways",
+            Description = ThisAssembly.AssemblyTitle,
         };
 
         root.AddGlobalOption(this.UseEnvironmentVariables);
