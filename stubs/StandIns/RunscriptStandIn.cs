@@ -12,9 +12,6 @@ namespace StandIns;
 /// </summary>
 public sealed class RunscriptStandIn
 {
-    /// <summary>Timeout for connecting and for each read from the VNC server.</summary>
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
-
     /// <summary>Path of the LogFile.txt of this run.</summary>
     private string logFile = string.Empty;
 
@@ -82,8 +79,7 @@ public sealed class RunscriptStandIn
                 .ToList();
 
             Console.WriteLine($"Connecting to VNC server {host}:{port}");
-            using var cancel = new CancellationTokenSource(Timeout);
-            using var vnc = VncClient.ConnectAsync(host.Contains(':') ? $"[{host}]:{port}" : $"{host}:{port}", password, cancel.Token).GetAwaiter().GetResult();
+            using var vnc = VncClient.ConnectAsync(host.Contains(':') ? $"[{host}]:{port}" : $"{host}:{port}", password, CancellationToken.None).GetAwaiter().GetResult();
             Console.WriteLine($"Connected to '{vnc.Name}' ({vnc.Width}x{vnc.Height})");
             this.Log("Connect", $"Connected to '{vnc.Name}' ({vnc.Width}x{vnc.Height}) at {host}:{port}", vnc.ServerVersion);
             if (vnc.Width > 0 && vnc.Height > 0)
