@@ -4,7 +4,6 @@
 // WebDriverAgent on device port 8100, which is the Sauce stand-in's WebDriver hub.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using System.Globalization;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -28,19 +27,19 @@ public sealed class iOSDeviceStandIn : IDisposable
     public iOSDeviceStandIn(string address, IEnumerable<(string Udid, string Name, string Version)> devices)
     {
         this.Devices = devices.Select((d, i) => new Device(i + 1, d.Udid, d.Name, d.Version)).ToList();
-        var colon = address.LastIndexOf(':');
-        if (!address.StartsWith("UNIX:", StringComparison.Ordinal) && !address.StartsWith('/') && colon > 0)
+        var endpoint = AppleDevices.MuxerClient.ParseAddress(address);
+        if (endpoint is DnsEndPoint tcp)
         {
             this.listener = new Socket(SocketType.Stream, ProtocolType.Tcp);
-            this.listener.Bind(new IPEndPoint(IPAddress.Parse(address[..colon] == "localhost" ? "127.0.0.1" : address[..colon]), int.Parse(address[(colon + 1)..], CultureInfo.InvariantCulture)));
-            this.Address = $"{address[..colon]}:{((IPEndPoint)this.listener.LocalEndPoint!).Port}";
+            this.listener.Bind(new IPEndPoint(IPAddress.Parse(tcp.Host == "localhost" ? "127.0.0.1" : tcp.Host), tcp.Port));
+            this.Address = $"{tcp.Host}:{((IPEndPoint)this.listener.LocalEndPoint!).Port}";
         }
         else
         {
-            this.socketPath = address.StartsWith("UNIX:", StringComparison.Ordinal) ? address[5..] : address;
+            this.socketPath = endpoint.ToString()!;
             File.Delete(this.socketPath);
             this.listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-            this.listener.Bind(new UnixDomainSocketEndPoint(this.socketPath));
+            this.listener.Bind(endpoint);
             this.Address = address;
         }
 
