@@ -23,7 +23,6 @@ namespace Keysight.Gateways.CloudSut
             ArgumentNullException.ThrowIfNull(services);
             ArgumentNullException.ThrowIfNull(options);
             var dai = ((CloudSutOptions)options).DaiOptions ?? new DaiClientOptions();
-            services.AddHttpClient(nameof(CloudSutConnection));
             services.AddSingleton<VncConnection>(provider => new CloudSutConnection(
                 options.ConnectionDisplayName ?? options.ConnectionName ?? this.ShortName,
                 dai,
