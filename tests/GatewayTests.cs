@@ -104,7 +104,7 @@ public sealed class GatewayTests : IDisposable
     [InlineData(false, null, -1)]
     public async Task RunScriptRunsTheScriptAndWritesTheResults(bool scriptExists, string? automationId, int exitCode)
     {
-        this.environment.Set("PATH", $"{StubsBin()}{Path.PathSeparator}{Environment.GetEnvironmentVariable("PATH")}");
+        this.environment.Set("PATH", $"{Path.GetDirectoryName(Cli.Stub("runscript"))}{Path.PathSeparator}{Environment.GetEnvironmentVariable("PATH")}");
         await this.AddShot(this.temp.RedPng());
         var script = this.temp.Path(Path.Combine("suite", "Tests", "a.script"));
         if (scriptExists)
@@ -159,19 +159,6 @@ public sealed class GatewayTests : IDisposable
 
     private static string? Property(XDocument document, string name) =>
         document.Descendants("property").SingleOrDefault(p => (string?)p.Attribute("name") == name)?.Attribute("value")?.Value;
-
-    private static string StubsBin()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", "bin", "runscript")))
-            {
-                return Path.Combine(dir.FullName, "stubs", "bin");
-            }
-        }
-
-        throw new DirectoryNotFoundException("stubs/bin/runscript was not found above the test assembly.");
-    }
 
     private async Task AddShot(string imagePath) =>
         Assert.Equal(0, (await Cli.Run("add", "screenshot", "--name", "shot", "--imagePath", imagePath, "--settings", this.temp.Settings)).Code);

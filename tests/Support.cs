@@ -121,9 +121,10 @@ public static class Cli
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {
-            if (File.Exists(System.IO.Path.Combine(dir.FullName, "stubs", "bin", name)))
+            var path = System.IO.Path.Combine(dir.FullName, "stubs", "bin", name);
+            if (File.Exists(path))
             {
-                return System.IO.Path.Combine(dir.FullName, "stubs", "bin", name);
+                return path;
             }
         }
 
